@@ -313,7 +313,7 @@ namespace ReforgedRedux
 		void ArmMetal(int i)
 		{
 			lastArm = () => ArmMetal(i);
-			Color c = new Color(MetalRGB[i][0] / 255f, MetalRGB[i][1] / 255f, MetalRGB[i][2] / 255f);
+			Color c = new Color(MetalRGB[i][0], MetalRGB[i][1], MetalRGB[i][2]);
 			brIcon = MetalIcon(c); brIconTint = Color.white;
 			if (regWhole)
 			{
@@ -425,9 +425,9 @@ namespace ReforgedRedux
 		void ArmDirtTint(int i)
 		{
 			lastArm = () => ArmDirtTint(i);
-			// Channels are expected in 0-255, and each becomes two hex digits: 255, 128, 0 gives
+			// Channels are 0-1, scaled to 0-255, and each becomes two hex digits: 1, 128/255, 0 gives
 			// "tint#FF8000".
-			brLevel = StrengthCode(); brTex = "tint#" + string.Format("{0:X2}{1:X2}{2:X2}", (int)DirtRGB[i][0], (int)DirtRGB[i][1], (int)DirtRGB[i][2]); brPlace = CurRegion();   // clean tint, not a weathering pattern
+			brLevel = StrengthCode(); brTex = "tint#" + string.Format("{0:X2}{1:X2}{2:X2}", Mathf.RoundToInt(DirtRGB[i][0] * 255f), Mathf.RoundToInt(DirtRGB[i][1] * 255f), Mathf.RoundToInt(DirtRGB[i][2] * 255f)); brPlace = CurRegion();   // clean tint, not a weathering pattern
 			Arm(3, Loc.T("#RDX_LblTint", "<<1>> tint", Loc.N(DirtNames[i])) + (regWhole ? "" : " / " + Loc.T("#RDX_LblRegion", "region")));
 		}
 

@@ -173,8 +173,7 @@ namespace ReforgedRedux
         static void MetalSwatch(int i)
         {
             Rect r = GUILayoutUtility.GetRect(GUIContent.none, GUIStyle.none, GUILayout.Width(28f), GUILayout.Height(28f));
-            // MetalRGB holds 0-255 components, so they are scaled to 0-1 here.
-            GUI.DrawTexture(r, MetalIcon(new Color(MetalRGB[i][0] / 255f, MetalRGB[i][1] / 255f, MetalRGB[i][2] / 255f)),
+            GUI.DrawTexture(r, MetalIcon(new Color(MetalRGB[i][0], MetalRGB[i][1], MetalRGB[i][2])),
                 ScaleMode.StretchToFill, true);
         }
 

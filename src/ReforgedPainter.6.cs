@@ -455,7 +455,7 @@ namespace ReforgedRedux
                     int idx = i + x;
                     if (idx >= DirtNames.Length) { GUILayout.Space(tintW); continue; }
                     GUILayout.BeginHorizontal(GUILayout.Width(tintW));
-                    Swatch(new Color(DirtRGB[idx][0] / 255f, DirtRGB[idx][1] / 255f, DirtRGB[idx][2] / 255f));
+                    Swatch(new Color(DirtRGB[idx][0], DirtRGB[idx][1], DirtRGB[idx][2]));
                     if (GUILayout.Button(Loc.N(DirtNames[idx]), GUILayout.Height(28f))) ArmDirtTint(idx);
                     GUILayout.EndHorizontal();
                 }

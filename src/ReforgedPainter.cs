@@ -114,7 +114,10 @@ namespace ReforgedRedux
         private static readonly List<Preset> userFinish = new List<Preset>();
         private static readonly List<Preset> userColor = new List<Preset>();
         private static readonly List<Combo> userCombo = new List<Combo>();
-        private static readonly string[] DefaultPins;
+        private static readonly string[] DefaultPins =
+        {
+            "camo1", "leak", "msheet", "carbon", "grimymetal", "tiles", "grain", "metalgrid"
+        };
         private static readonly List<string> pinned = new List<string>();
         private static bool presetsLoaded;
 
@@ -148,10 +151,10 @@ namespace ReforgedRedux
         private string regStrBuf;
         private string regScaleBuf;
         private int heatVariant;
-        private static bool showHints;
-        private static float savedWinW;
-        private static float savedWinH;
-        private static float uiScale;
+        private static bool showHints = true;
+        private static float savedWinW = 360f;
+        private static float savedWinH = 520f;
+        private static float uiScale = 1f;
         private float scaleReq;
         private GUIStyle tinyBtn;
         private bool settingsOpen;
@@ -166,9 +169,14 @@ namespace ReforgedRedux
         private Vector2 setScroll;
         private float setContentH;
         private float cacheBytesAt;
-        private static readonly int[] CacheLimits;
+        private static readonly int[] CacheLimits = { 0, 512, 1024, 2048, 4096 };
         private bool capLocked;
-        private static readonly KeyBind[] binds;
+        private static readonly KeyBind[] binds =
+        {
+            new KeyBind("paint", KeyCode.P), new KeyBind("undo", KeyCode.None), new KeyBind("redo", KeyCode.None),
+            new KeyBind("resetBrush", KeyCode.None), new KeyBind("pick", KeyCode.Mouse2), new KeyBind("pin", KeyCode.Mouse1),
+            new KeyBind("toggleMenu", KeyCode.None)
+        };
         private static bool settingsDirty;
         private Texture2D brIcon;
         private bool buildingFinish;
@@ -220,13 +228,84 @@ namespace ReforgedRedux
         private bool lockedEyedrop;
         private static readonly Dictionary<int, Texture2D> shineIcons = new Dictionary<int, Texture2D>();
         private static readonly Dictionary<int, Texture2D> metalIcons = new Dictionary<int, Texture2D>();
-        private static readonly Color[] TemperStops;
-        private static readonly Color[] GreenStops;
-        private static readonly Color[] RoseStops;
-        private static readonly Color[] CopperStops;
-        private static readonly Color[] RainbowStops;
-        private static readonly Color[] OverblueStops;
-        private static readonly Color[] WarmStops;
+        private static readonly Color[] TemperStops =
+        {
+            new Color(0.807843137254902f, 0.807843137254902f, 0.8235294117647058f),
+            new Color(0.9254901960784314f, 0.8470588235294118f, 0.6196078431372549f),
+            new Color(0.8862745098039215f, 0.7137254901960784f, 0.37647058823529417f),
+            new Color(0.7137254901960784f, 0.47843137254901963f, 0.2823529411764706f),
+            new Color(0.596078431372549f, 0.3764705882352941f, 0.5568627450980392f),
+            new Color(0.2823529411764706f, 0.3607843137254902f, 0.6901960784313725f),
+            new Color(0.33725490196078434f, 0.5176470588235295f, 0.7921568627450981f),
+            new Color(0.4392156862745098f, 0.6901960784313725f, 0.7294117647058823f),
+            new Color(0.6588235294117647f, 0.7529411764705882f, 0.7137254901960784f)
+        };
+        // lighter, brighter variants: real alloys don't stop at straw yellow
+        private static readonly Color[] GreenStops =
+        {
+            new Color(0.8235294117647058f, 0.807843137254902f, 0.5882352941176471f),
+            new Color(0.7450980392156863f, 0.7843137254901961f, 0.4549019607843137f),
+            new Color(0.5882352941176471f, 0.7450980392156863f, 0.42352941176470593f),
+            new Color(0.4235294117647059f, 0.6666666666666666f, 0.46274509803921571f),
+            new Color(0.3607843137254902f, 0.5882352941176471f, 0.5490196078431373f),
+            new Color(0.5019607843137255f, 0.7215686274509804f, 0.5882352941176471f),
+            new Color(0.6588235294117647f, 0.7843137254901961f, 0.5882352941176471f)
+        };
+        private static readonly Color[] RoseStops =
+        {
+            new Color(0.8705882352941177f, 0.7450980392156863f, 0.7137254901960784f),
+            new Color(0.8470588235294118f, 0.5882352941176471f, 0.6745098039215687f),
+            new Color(0.8f, 0.43137254901960786f, 0.596078431372549f),
+            new Color(0.6901960784313725f, 0.3607843137254902f, 0.59607843137254902f),
+            new Color(0.5882352941176471f, 0.3607843137254902f, 0.6745098039215687f),
+            new Color(0.7372549019607844f, 0.47843137254901963f, 0.7137254901960784f),
+            new Color(0.8392156862745098f, 0.611764705882353f, 0.7529411764705882f)
+        };
+        private static readonly Color[] CopperStops =
+        {
+            new Color(0.47058823529411764f, 0.3058823529411765f, 0.22745098039215686f),
+            new Color(0.6588235294117647f, 0.40784313725490196f, 0.25882352941176473f),
+            new Color(0.8392156862745098f, 0.5176470588235295f, 0.27450980392156865f),
+            new Color(0.9098039215686275f, 0.5882352941176471f, 0.3372549019607843f),
+            new Color(0.807843137254902f, 0.40784313725490196f, 0.3058823529411765f),
+            new Color(0.6588235294117647f, 0.2901960784313726f, 0.36078431372549024f),
+            new Color(0.5019607843137255f, 0.2901960784313726f, 0.47058823529411764f)
+        };
+        private static readonly Color[] RainbowStops =
+        {
+            new Color(0.7686274509803921f, 0.6901960784313725f, 0.8235294117647058f),
+            new Color(0.5882352941176471f, 0.4627450980392157f, 0.8156862745098039f),
+            new Color(0.3607843137254902f, 0.43137254901960786f, 0.8627450980392157f),
+            new Color(0.2901960784313726f, 0.6588235294117647f, 0.8235294117647058f),
+            new Color(0.3764705882352941f, 0.7843137254901961f, 0.5882352941176471f),
+            new Color(0.8470588235294118f, 0.7843137254901961f, 0.43137254901960786f),
+            new Color(0.8862745098039215f, 0.5411764705882353f, 0.3764705882352941f),
+            new Color(0.807843137254902f, 0.3764705882352941f, 0.5882352941176471f),
+            new Color(0.5882352941176471f, 0.3607843137254902f, 0.7843137254901961f)
+        };
+        private static readonly Color[] OverblueStops =
+        {
+            new Color(0.5882352941176471f, 0.6666666666666666f, 0.803921568627451f),
+            new Color(0.3607843137254902f, 0.5098039215686274f, 0.792156862745098f),
+            new Color(0.26666666666666666f, 0.3607843137254902f, 0.7372549019607844f),
+            new Color(0.4392156862745098f, 0.33725490196078434f, 0.7137254901960784f),
+            new Color(0.6352941176470588f, 0.3607843137254902f, 0.6823529411764706f),
+            new Color(0.7764705882352941f, 0.4392156862745098f, 0.6352941176470588f),
+            new Color(0.5019607843137255f, 0.4235294117647059f, 0.7843137254901961f),
+            new Color(0.2901960784313726f, 0.5490196078431373f, 0.7686274509803922f),
+            new Color(0.3843137254901961f, 0.6980392156862745f, 0.7450980392156863f)
+        };
+        // warm ramp only: 7 hues, no blues (rainbow keeps those)
+        private static readonly Color[] WarmStops =
+        {
+            new Color(0.9333333333333333f, 0.8784313725490196f, 0.6901960784313725f),
+            new Color(0.9098039215686275f, 0.7843137254901961f, 0.5098039215686274f),
+            new Color(0.8823529411764706f, 0.6588235294117647f, 0.3372549019607843f),
+            new Color(0.8470588235294118f, 0.5019607843137255f, 0.2196078431372549f),
+            new Color(0.7764705882352941f, 0.3607843137254902f, 0.17254901960784313f),
+            new Color(0.6588235294117647f, 0.23529411764705882f, 0.1568627450980392f),
+            new Color(0.5176470588235295f, 0.17254901960784313f, 0.14901960784313725f)
+        };
         private static readonly Dictionary<int, Texture2D> heatIcons = new Dictionary<int, Texture2D>();
         private float colPrevTime;
         private bool colPrevPending;
