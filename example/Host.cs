@@ -24,7 +24,7 @@ namespace ReforgedRedux.Example
             Shader.Register("KSP/Bumped", "_MainTex", "_BumpMap", "_Color");
             Shader.Register("TU/Metallic", "_MainTex", "_BumpMap", "_Emissive", "_MetallicGlossMap", "_Color", "_Metal", "_Smoothness");
             Shader.Register("Unlit/Transparent", "_MainTex");
-            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(ModuleReforged).Assembly));
+            AssemblyLoader.loadedAssemblies.Add(new LoadedAssembly(typeof(ModuleReforged).Assembly));
             for (int i = 0; i < PartNames.Length; i++)
             {
                 var prefab = BuildPart(PartNames[i], i);
@@ -171,6 +171,7 @@ namespace ReforgedRedux.Example
                 foreach (var f in typeof(ModuleReforged).GetFields())
                     if (f.Name.StartsWith("rdx")) sb.Append(' ').Append(f.Name).Append('=').Append(Convert.ToString(f.GetValue(m), CultureInfo.InvariantCulture));
             foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true))
+                if (r.GetComponentInParent<Part>() == p)
                 foreach (Material mt in r.sharedMaterials)
                 {
                     sb.Append("\n  ").Append(r.name).Append(": ").Append(mt.shader != null ? mt.shader.name : "-");

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using KSP.UI.Screens;
 using UnityEngine;
 
 namespace ReforgedRedux.Example
@@ -90,10 +91,10 @@ namespace ReforgedRedux.Example
             {
                 int b = int.Parse(w[3]);
                 Input.SetMouseButton(b, true);
-                GuiHost.QueueEvent(new Event { type = EventType.MouseDown, button = b, mousePosition = new Vector2(x, y) });
+                GuiHost.QueueEvent(new Event { type = EventType.MouseDown, mousePosition = new Vector2(x, y) });
                 Host.Frames(1);
                 Input.SetMouseButton(b, false);
-                GuiHost.QueueEvent(new Event { type = EventType.MouseUp, button = b, mousePosition = new Vector2(x, y) });
+                GuiHost.QueueEvent(new Event { type = EventType.MouseUp, mousePosition = new Vector2(x, y) });
             }
             Host.Frames(1);
         }
