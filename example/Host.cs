@@ -40,6 +40,8 @@ namespace ReforgedRedux.Example
         {
             if (craft == null && Parts.Count > 0) craft = SaveCraft();
             AddonLoader.StartScene(scene, typeof(ModuleReforged).Assembly);
+            // The scene's camera looks at the craft from 6 m in front of it.
+            new GameObject("camera").AddComponent<Camera>().transform.position = new Vector3(0f, 0f, -6f);
             LoadCraft(craft);
         }
 
@@ -96,14 +98,14 @@ namespace ReforgedRedux.Example
             return mesh;
         }
 
-        // A flat livery with a bright window-like block, as stock textures have.
+        // A flat, dull livery with a bright, glossy window-like block (gloss in alpha), as stock textures have.
         private static Texture2D Livery(string name, Color body)
         {
             var t = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = name + "Tex" };
             var px = new Color[64 * 64];
             for (int y = 0; y < 64; y++)
                 for (int x = 0; x < 64; x++)
-                    px[y * 64 + x] = x >= 40 && x < 56 && y >= 40 && y < 52 ? new Color(0.95f, 0.95f, 0.97f) : body;
+                    px[y * 64 + x] = x >= 40 && x < 56 && y >= 40 && y < 52 ? new Color(0.95f, 0.95f, 0.97f) : new Color(body.r, body.g, body.b, 0.3f);
             t.SetPixels(px);
             t.Apply();
             return t;
