@@ -245,6 +245,8 @@ namespace ReforgedRedux
                 {
                     Color.RGBToHSV(hc, out pH, out pS, out pV);
                     svHueKey = -1;
+                    // The RGB boxes' text would otherwise set the old colour back below.
+                    bufR = bufG = bufB = null;
                     changed = true;
                 }
             }
