@@ -19,6 +19,7 @@ namespace ReforgedRedux.Example
         {
             Engine.Reset();
             Game.Reset();
+            Parts.Clear();   // a fresh craft: Scene would otherwise carry the last start's parts over
             KSPUtil.ApplicationRootPath = root.TrimEnd('/', '\\') + "/";
             GameDatabase.Instance.Load();
             Shader.Register("KSP/Bumped", "_MainTex", "_BumpMap", "_Color");

@@ -107,17 +107,17 @@ namespace UnityEngine
             foreach (var go in Roots.ToArray()) if (!go.keepOnLoad) Object.Destroy(go);
         }
 
-        // Destroys everything and clears time, input, GUI records and shaders (test isolation).
+        // Destroys everything but shaders and clears time, input and GUI records (test isolation).
         public static void Reset()
         {
             foreach (var go in Roots.ToArray()) Object.Destroy(go);
-            foreach (var o in new List<Object>(Object.Live.Values)) Object.Destroy(o);
-            Roots.Clear(); Behaviours.Clear(); Object.Live.Clear();
+            // Shaders stay, as the game's loaded shaders live for the whole process (the mod caches them).
+            foreach (var o in new List<Object>(Object.Live.Values)) if (!(o is Shader)) Object.Destroy(o);
+            Roots.Clear(); Behaviours.Clear();
             Time.frameCount = 0; Time.time = Time.deltaTime = Time.realtimeSinceStartup = 0f;
             Input.Clear();
             Screen.width = 1920; Screen.height = 1080;
             ScreenPixels = null;
-            Shader.Clear();
             Graphics.Drawn.Clear();
             GuiHost.Clear();
             Debug.Logs.Clear();

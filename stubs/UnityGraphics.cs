@@ -130,7 +130,7 @@ namespace UnityEngine
         {
             Shader s;
             if (!registered.TryGetValue(name, out s) || s == null) registered[name] = s = new Shader { name = name };
-            s.properties.AddRange(properties);
+            foreach (string p in properties) if (!s.properties.Contains(p)) s.properties.Add(p);
             return s;
         }
         public static Shader Find(string name)
@@ -138,7 +138,6 @@ namespace UnityEngine
             Shader s;
             return registered.TryGetValue(name, out s) && s != null ? s : null;
         }
-        internal static void Clear() { registered.Clear(); }
     }
 
     public class Material : Object

@@ -116,7 +116,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { DrawTexture(position, image, scaleMode, true); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
-            GuiHost.Record("Texture", image != null ? image.name : "", ColorUtilityHex(color), position);
+            GuiHost.Record("Texture", image != null ? image.name : "", ColorUtilityHex(color), position, image);
         }
         static string ColorUtilityHex(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2") + k.a.ToString("X2"); }
 
@@ -130,7 +130,7 @@ namespace UnityEngine
             else if (e.type == EventType.MouseDrag && GuiHost.DragId == w.id)
             {
                 Vector3 d = GUI.matrix.inverse.MultiplyVector(e.delta);
-                w.rect.x += d.x; w.rect.y += d.y; e.Use();
+                w.rect.x += d.x; w.rect.y += d.y; w.drag += new Vector2(d.x, d.y); e.Use();
             }
             else if (e.type == EventType.MouseUp && GuiHost.DragId == w.id) { GuiHost.DragId = 0; e.Use(); }
         }
@@ -221,6 +221,7 @@ namespace UnityEngine
             public int Index;
             public string Window, Kind, Text, Value;
             public bool Enabled;
+            public Texture Image;   // what a Texture control draws
             public Rect Rect;   // on screen, GUI coordinates (origin top-left, GUI.matrix applied)
             public override string ToString() { return Index + " [" + Window + "] " + Kind + " \"" + Text + "\" = " + Value + (Enabled ? "" : " (disabled)"); }
         }
@@ -292,6 +293,7 @@ namespace UnityEngine
         static void Pass(List<MonoBehaviour> gui, Event e)
         {
             layout = e.type == EventType.Layout; repaint = e.type == EventType.Repaint;
+            if (!e.IsMouse) e.screen = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);   // every event carries the mouse
             if (repaint) building = new List<Control>();
             index = 0; ids = 0; CurWin = null; offsets.Clear(); clips.Clear(); stack.Clear();
             if (layout) { screenRoot = new Node { kind = Vertical }; stack.Add(new Cursor { node = screenRoot }); }
@@ -302,6 +304,9 @@ namespace UnityEngine
                 Event.current = e;
                 GUI.matrix = Matrix4x4.identity;
                 Engine.Call(mb, "OnGUI");
+                // The engine runs window functions after the behaviour's OnGUI returns.
+                var run = new List<Action>(deferred); deferred.Clear();
+                foreach (var a in run) a();
             }
             Event.current = null; GUI.matrix = Matrix4x4.identity; offsets.Clear(); CurWin = null;
             if (repaint) { Controls.Clear(); Controls.AddRange(building); }
@@ -325,12 +330,12 @@ namespace UnityEngine
         internal static Vector2 Offset { get { Vector2 o = Vector2.zero; foreach (var v in offsets) o += v; return o; } }
         static readonly List<Vector2> offsets = new List<Vector2>();
 
-        internal static int Record(string kind, string text, string value, Rect r)
+        internal static int Record(string kind, string text, string value, Rect r, Texture image = null)
         {
             int i = index++;
             if (repaint)
             {
-                building.Add(new Control { Index = i, Window = CurWin != null ? CurWin.title : "", Kind = kind, Text = text ?? "", Value = value, Enabled = GUI.enabled, Rect = ToScreen(r) });
+                building.Add(new Control { Index = i, Window = CurWin != null ? CurWin.title : "", Kind = kind, Text = text ?? "", Value = value, Enabled = GUI.enabled, Rect = ToScreen(r), Image = image });
             }
             return i;
         }
@@ -384,43 +389,54 @@ namespace UnityEngine
         }
 
         // ---- windows
-        internal class Win { public int id; public string title; public Rect rect; public Node root; }
+        internal class Win { public int id; public string title; public Rect rect; public Node root; public Vector2 drag; }
         static readonly Dictionary<int, Win> wins = new Dictionary<int, Win>();
+        static readonly List<Action> deferred = new List<Action>();
         internal static Win CurWin;
         internal static int DragId;
         const float PadL = 6, PadR = 6, PadT = 20, PadB = 6;
 
+        // Returns the window's rect (moved by a drag since the last call, sized by the last Layout) at once;
+        // the window function runs after the caller's OnGUI, as in the engine, so what it sets on the
+        // caller's rect field is not overwritten by this return value.
         internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title, GUILayoutOption[] options)
         {
             Win w;
-            if (!wins.TryGetValue(id, out w)) wins[id] = w = new Win { id = id };
-            w.title = title ?? "";
-            if (layout || w.root == null) w.root = new Node { kind = Vertical };
-            else { rect.width = w.rect.width; rect.height = w.rect.height; }   // the size found by this frame's Layout
-            w.rect = rect;
-            if (!layout) Place(w.root, new Rect(PadL, PadT, rect.width - PadL - PadR, rect.height - PadT - PadB));
-            Win outer = CurWin; var outerStack = new List<Cursor>(stack);
-            CurWin = w; stack.Clear(); stack.Add(new Cursor { node = w.root });
-            Record("Window", w.title, "", rect);
-            var outerClips = new List<Rect>(clips);
-            clips.Add(ToScreen(rect));
-            offsets.Add(new Vector2(rect.x, rect.y));
-            try { func(id); }
-            finally
+            if (!wins.TryGetValue(id, out w)) wins[id] = w = new Win { id = id, rect = rect };
+            rect.x += w.drag.x; rect.y += w.drag.y; w.drag = Vector2.zero;
+            float fw = Opt(options, 0), fh = Opt(options, 1);
+            bool lay = layout;
+            if (lay) { rect.width = fw >= 0 ? fw : w.root != null ? w.rect.width : rect.width; rect.height = fh >= 0 ? fh : w.root != null ? w.rect.height : rect.height; }
+            else if (w.root != null) { rect.width = w.rect.width; rect.height = w.rect.height; }
+            Matrix4x4 m = GUI.matrix;
+            Rect at = rect;
+            deferred.Add(() =>
             {
-                offsets.RemoveAt(offsets.Count - 1); clips.Clear(); clips.AddRange(outerClips);
-                CurWin = outer; stack.Clear(); stack.AddRange(outerStack);
-            }
-            Rect result = w.rect;
-            if (layout)
-            {
-                Measure(w.root);
-                float fw = Opt(options, 0), fh = Opt(options, 1);
-                result.width = fw >= 0 ? fw : w.root.minW + PadL + PadR;
-                result.height = fh >= 0 ? fh : w.root.minH + PadT + PadB;
-                w.rect = result;
-            }
-            return result;
+                GUI.matrix = m;
+                w.title = title ?? "";
+                if (lay || w.root == null) w.root = new Node { kind = Vertical };
+                w.rect = at;
+                if (!lay) Place(w.root, new Rect(PadL, PadT, at.width - PadL - PadR, at.height - PadT - PadB));
+                Win outer = CurWin; var outerStack = new List<Cursor>(stack);
+                CurWin = w; stack.Clear(); stack.Add(new Cursor { node = w.root });
+                Record("Window", w.title, "", at);
+                var outerClips = new List<Rect>(clips);
+                clips.Add(ToScreen(at));
+                offsets.Add(new Vector2(at.x, at.y));
+                try { func(id); }
+                finally
+                {
+                    offsets.RemoveAt(offsets.Count - 1); clips.Clear(); clips.AddRange(outerClips);
+                    CurWin = outer; stack.Clear(); stack.AddRange(outerStack);
+                }
+                if (lay)
+                {
+                    Measure(w.root);
+                    w.rect.width = fw >= 0 ? fw : w.root.minW + PadL + PadR;
+                    w.rect.height = fh >= 0 ? fh : w.root.minH + PadT + PadB;
+                }
+            });
+            return rect;
         }
 
         // ---- layout: the Layout pass builds a tree; later passes walk it and read placed rects
