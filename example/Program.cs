@@ -59,7 +59,7 @@ namespace ReforgedRedux.Example
                     Engine.ScreenPixels = s;
                     break;
                 case "save": Host.SaveCraft().Save(rest); break;
-                case "load": Host.Scene(HighLogic.LoadedScene, ConfigNode.Load(rest).GetNode("SHIP")); break;
+                case "load": Host.Scene(HighLogic.LoadedScene, ConfigNode.Load(rest)); break;
                 default: Console.WriteLine("unknown command: " + w[0]); break;
             }
         }

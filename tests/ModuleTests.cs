@@ -11,7 +11,7 @@ namespace ReforgedRedux.Tests
     {
         internal static ModuleReforged Mod(int i) { return Host.Parts[i].FindModuleImplementing<ModuleReforged>(); }
         internal static Renderer Body(int i) { return Host.Parts[i].GetComponentInChildren<Renderer>(); }
-        internal static Texture2D Main(Renderer r, int slot = 0) { return r.sharedMaterials[slot].GetTexture("_MainTex") as Texture2D; }
+        internal static Texture2D MainTex(Renderer r, int slot = 0) { return r.sharedMaterials[slot].GetTexture("_MainTex") as Texture2D; }
         internal static Color Centre(Texture2D t) { return t.GetPixel(t.width / 2, t.height / 2); }
 
         internal static void AssertRgb(float r, float g, float b, Color c)
@@ -36,23 +36,23 @@ namespace ReforgedRedux.Tests
         public void ColourReplaceOverlayAndWeatherBakeMainTex()
         {
             TestRoot.Start();
-            Texture2D stock = Main(Body(1));
+            Texture2D stock = MainTex(Body(1));
             bool was = WeatherCache.ColorReplace;
             try
             {
                 WeatherCache.ColorReplace = true;
                 Paint(1, m => m.SetColour(new Color(1f, 0f, 0f)));
-                AssertRgb(1f, 0f, 0f, Centre(Main(Body(1))));
+                AssertRgb(1f, 0f, 0f, Centre(MainTex(Body(1))));
                 WeatherCache.ColorReplace = false;
                 Paint(1, m => m.SetColour(new Color(1f, 0.5f, 0f)));
-                AssertRgb(0.55f, 0.2f, 0f, Centre(Main(Body(1))));
+                AssertRgb(0.55f, 0.2f, 0f, Centre(MainTex(Body(1))));
                 Color pat = Centre(WeatherTex("soot"));
                 Paint(1, m => m.AddWeather(2, "soot", "whole", 1f));
-                AssertRgb(pat.r, pat.g, pat.b, Centre(Main(Body(1))));
+                AssertRgb(pat.r, pat.g, pat.b, Centre(MainTex(Body(1))));
             }
             finally { WeatherCache.ColorReplace = was; }
             AssertRgb(0.55f, 0.4f, 0.45f, Centre(stock));
-            Assert.True(WeatherCache.IsBaked(Main(Body(1))));
+            Assert.True(WeatherCache.IsBaked(MainTex(Body(1))));
         }
 
         internal static Texture2D WeatherTex(string name) { return GameDatabase.Instance.GetTexture("ReforgedRedux/Weather/" + name, false); }
@@ -81,8 +81,8 @@ namespace ReforgedRedux.Tests
             Assert.Equal(2, r.sharedMaterials.Length);
             foreach (int v in mesh.GetTriangles(0)) Assert.True(mesh.vertices[v].y >= -0.001f);
             foreach (int v in mesh.GetTriangles(1)) Assert.True(mesh.vertices[v].y <= 0.001f);
-            AssertRgb(0f, 0f, 1f, Centre(Main(r, 0)));
-            AssertRgb(0.55f, 0.4f, 0.45f, Centre(Main(r, 1)));
+            AssertRgb(0f, 0f, 1f, Centre(MainTex(r, 0)));
+            AssertRgb(0.55f, 0.4f, 0.45f, Centre(MainTex(r, 1)));
         }
 
         // J4: a tiles layer over the whole tank adds 8 kg per m2 of its surface and raises its heat limits x2.5.
@@ -113,7 +113,7 @@ namespace ReforgedRedux.Tests
             TestRoot.Start();
             Paint(1, m => m.SetColour(new Color(0f, 1f, 0f)));
             Paint(1, m => m.AddWeather(60, "soot", "whole", 1f));
-            Color want = Centre(Main(Body(1)));
+            Color want = Centre(MainTex(Body(1)));
             ConfigNode craft = Host.SaveCraft();
             bool was = ModuleReforged.DeferLoadBakes;
             try
@@ -122,11 +122,11 @@ namespace ReforgedRedux.Tests
                 {
                     ModuleReforged.DeferLoadBakes = gradual;
                     Host.Scene(GameScenes.EDITOR, craft);
-                    Texture2D t = Main(Body(1));
+                    Texture2D t = MainTex(Body(1));
                     Assert.True(WeatherCache.IsBaked(t));
                     AssertRgb(want.r, want.g, want.b, Centre(t));
                     Assert.Equal("TU/Metallic", Body(1).sharedMaterial.shader.name);
-                    Assert.False(WeatherCache.IsBaked(Main(Body(2))));
+                    Assert.False(WeatherCache.IsBaked(MainTex(Body(2))));
                 }
             }
             finally { ModuleReforged.DeferLoadBakes = was; }
@@ -142,7 +142,7 @@ namespace ReforgedRedux.Tests
             extra.transform.SetParent(Host.Parts[1].transform.Find("model"));
             extra.AddComponent<MeshFilter>().sharedMesh = Body(1).GetComponent<MeshFilter>().sharedMesh;
             var mat = new Material(Shader.Find("KSP/Bumped"));
-            mat.SetTexture("_MainTex", Main(Body(2)));
+            mat.SetTexture("_MainTex", MainTex(Body(2)));
             MeshRenderer er = extra.AddComponent<MeshRenderer>();
             er.sharedMaterial = mat;
             m.OnPartModelChanged(null);
@@ -150,8 +150,8 @@ namespace ReforgedRedux.Tests
             Engine.Frame(0.15f);
             Assert.Same(mat, er.sharedMaterial);
             Engine.Frame(0.1f);
-            Assert.True(WeatherCache.IsBaked(Main(er)));
-            AssertRgb(1f, 0f, 0f, Centre(Main(er)));
+            Assert.True(WeatherCache.IsBaked(MainTex(er)));
+            AssertRgb(1f, 0f, 0f, Centre(MainTex(er)));
         }
     }
 }

@@ -26,7 +26,7 @@ namespace ReforgedRedux.Tests
         {
             string root = TestRoot.Start();
             ModuleReforged m = Paint(1, x => x.SetColour(new Color(1f, 0f, 0f)));
-            Texture2D baked = Main(Body(1));
+            Texture2D baked = MainTex(Body(1));
             string old = OldFile(CacheDir(root), "old.png", 1200, 5);
             int limit = WeatherCache.CacheLimitMB;
             bool gradual = ModuleReforged.DeferLoadBakes;
@@ -67,7 +67,7 @@ namespace ReforgedRedux.Tests
             File.WriteAllBytes(file, mark.EncodeToPNG());
             WeatherCache.ClearAllBakes();
             Mod(1).Rebuild();
-            AssertRgb(1f, 0f, 1f, Centre(Main(Body(1))));
+            AssertRgb(1f, 0f, 1f, Centre(MainTex(Body(1))));
             Assert.Single(Directory.GetFiles(dir, "*.png"));
 
             string a = OldFile(dir, "a.png", 400, 3), b = OldFile(dir, "b.png", 400, 2), c = OldFile(dir, "c.png", 400, 1);
@@ -108,12 +108,12 @@ namespace ReforgedRedux.Tests
         public void LevelsUpToFiveAreTiersAboveArePercent()
         {
             TestRoot.Start();
-            Color body = Centre(Main(Body(1))), pat = Centre(WeatherTex("soot"));
+            Color body = Centre(MainTex(Body(1))), pat = Centre(WeatherTex("soot"));
             Func<int, Color> weathered = level =>
             {
                 ModuleReforged m = Paint(1, x => x.ClearAll());
                 m.AddWeather(level, "soot", "whole", 1f);
-                return Centre(Main(Body(1)));
+                return Centre(MainTex(Body(1)));
             };
             Func<float, Color> expect = s => Color.Lerp(body, pat, Mathf.Clamp01(pat.a * s));
             Color t1 = weathered(1), p60 = weathered(60);
