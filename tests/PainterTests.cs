@@ -6,6 +6,7 @@ using System.Reflection;
 using ReforgedRedux.Example;
 using UnityEngine;
 using Xunit;
+using static ReforgedRedux.Tests.TestRoot;
 
 namespace ReforgedRedux.Tests
 {
@@ -15,8 +16,6 @@ namespace ReforgedRedux.Tests
         const string Main = "Reforged Redux v1.1.2";
         string root;
 
-        void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
-        static string Part(int i) { return Host.Describe(Host.Parts[i]); }
         static void Has(int i, string s) { string d = Part(i); Assert.True(d.Contains(s), "part " + i + " lacks " + s + ":\n" + d); }
         string Presets() { string p = Path.Combine(root, "GameData/ReforgedRedux/PluginData/Presets.cfg"); return File.Exists(p) ? File.ReadAllText(p) : ""; }
         static GuiHost.Control Ctl(string text, string kind = "Button") { return GuiHost.Controls.FirstOrDefault(c => c.Kind == kind && Plain(c.Text) == text); }

@@ -4,14 +4,13 @@ using System.Reflection;
 using ReforgedRedux.Example;
 using UnityEngine;
 using Xunit;
+using static ReforgedRedux.Tests.TestRoot;
 
 namespace ReforgedRedux.Tests
 {
     // Painter jobs P8-P14, driven from the example host as a user would, then the rules they rest on.
     public class PainterToolsTests
     {
-        private static void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
-        private static string Part(int i) { return Host.Describe(Host.Parts[i]); }
         private static string Cfg() { return File.ReadAllText(KSPUtil.ApplicationRootPath + "GameData/ReforgedRedux/PluginData/Presets.cfg"); }
         private static bool Shows(string text) { return GuiHost.Controls.Any(c => c.Text.Contains(text)); }
         private static GuiHost.Control Ctl(string text) { return GuiHost.Controls.First(c => c.Text == text || c.Text == "<b>" + text + "</b>"); }

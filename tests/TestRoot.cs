@@ -8,6 +8,10 @@ namespace ReforgedRedux.Tests
     // and the bake cache that a test writes stay out of the repo.
     internal static class TestRoot
     {
+        // Host commands, one a line, as the start reads them.
+        internal static void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
+        internal static string Part(int i) { return Host.Describe(Host.Parts[i]); }
+
         internal static string Repo()
         {
             string repo = AppContext.BaseDirectory;
