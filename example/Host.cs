@@ -51,6 +51,20 @@ namespace ReforgedRedux.Example
             for (int i = 0; i < n; i++) Engine.Frame();
         }
 
+        // Drags with the left button as a user would: presses at from, moves to to, lets go there (both from
+        // the top-left, as the windows are laid out).
+        public static void Drag(Vector2 from, Vector2 to)
+        {
+            Input.mousePosition = new Vector3(to.x, Screen.height - to.y, 0f);
+            Input.SetMouseButton(0, true);
+            GuiHost.QueueEvent(new Event { type = EventType.MouseDown, mousePosition = from });
+            GuiHost.QueueEvent(new Event { type = EventType.MouseDrag, mousePosition = to });
+            Frames(1);
+            Input.SetMouseButton(0, false);
+            GuiHost.QueueEvent(new Event { type = EventType.MouseUp, mousePosition = to });
+            Frames(2);
+        }
+
         private static Part BuildPart(string name, int index)
         {
             var go = new GameObject(name);

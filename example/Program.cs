@@ -47,6 +47,7 @@ namespace ReforgedRedux.Example
                 case "slide": GuiHost.Slide(int.Parse(w[1].Substring(1)), float.Parse(w[2], CultureInfo.InvariantCulture)); Host.Frames(1); break;
                 case "key": Key(w); break;
                 case "mouse": Mouse(w); break;
+                case "drag": Host.Drag(new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[3]), F(w[4]))); break;
                 case "hover": global::Mouse.HoveredPart = Host.Parts[int.Parse(w[1])]; Host.Frames(1); break;
                 case "parts": foreach (Part p in Host.Parts) Console.WriteLine(Host.Describe(p)); break;
                 case "png":
@@ -81,6 +82,8 @@ namespace ReforgedRedux.Example
             Input.SetKey(KeyCode.LeftAlt, false);
             Host.Frames(1);
         }
+
+        private static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
         // Moves the mouse to X Y (from the top-left, as the windows are laid out); with a button, clicks it there.
         private static void Mouse(string[] w)

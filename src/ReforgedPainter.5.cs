@@ -361,7 +361,7 @@ namespace ReforgedRedux
             {
                 // Spot mode arms a brush (kind 7) instead of applying at once. The old icon is
                 // cleared so it isn't shown for this brush.
-                brIcon = null; brIconTint = Color.white;
+                brIcon = null; brIconTint = Color.white; lastArm = null;
                 Arm(7, Loc.T("#RDX_LblOriginalColour", "Original colour"));
             }
         }
@@ -381,7 +381,7 @@ namespace ReforgedRedux
             else
             {
                 // Same pattern as ResetColourNow, with brush kind 8.
-                brIcon = null; brIconTint = Color.white;
+                brIcon = null; brIconTint = Color.white; lastArm = null;
                 Arm(8, Loc.T("#RDX_RemoveMetal", "Remove metal"));
             }
         }
@@ -415,6 +415,7 @@ namespace ReforgedRedux
             if (GUILayout.Button(Loc.T("#RDX_ResetBrush", "Reset brush to stock"), GUILayout.Height(22f)))
             {
                 brushKind = 6; brushLabel = Loc.T("#RDX_LblResetStock", "Reset to stock");
+                brIcon = null; lastArm = null;
             }
         }
 

@@ -146,10 +146,10 @@ namespace ReforgedRedux
             {
                 string path = PresetsPath();
                 // A missing or unreadable file changes no setting; it only seeds the default
-                // combos and finish into the existing lists.
-                if (!File.Exists(path)) { AddDefaultCombos(); return; }
+                // combos, finish and pins into the existing lists.
+                if (!File.Exists(path)) { AddDefaultCombos(); pinned.AddRange(DefaultPins); return; }
                 ConfigNode config = ConfigNode.Load(path);
-                if (config == null) { AddDefaultCombos(); return; }
+                if (config == null) { AddDefaultCombos(); pinned.AddRange(DefaultPins); return; }
                 string st = config.GetValue("showText");
                 // A value other than "False" turns this on, while some later flags need exactly
                 // "True". AddValue writes bools as "True"/"False", so saved files read back either

@@ -4,6 +4,7 @@ using System.Reflection;
 using ReforgedRedux.Example;
 using UnityEngine;
 using Xunit;
+using static System.FormattableString;
 using static ReforgedRedux.Tests.TestRoot;
 
 namespace ReforgedRedux.Tests
@@ -143,7 +144,7 @@ namespace ReforgedRedux.Tests
             finally { Defaults(); }
         }
 
-        // P11: each button of the reset row undoes its own kind of paint.
+        // P11: each button of the reset row undoes its own kind of paint; a reset brush stays armed.
         [Fact]
         public void ResetRowRemovesEachKindOfPaint()
         {
@@ -163,6 +164,9 @@ namespace ReforgedRedux.Tests
             Assert.Contains("rdxStack= ", Part(1));
             Run("click Soot", "hover 2", "key P", "click Reset All to stock");
             Assert.Contains("Reset 3 parts to stock", Posted());
+            Assert.Contains("rdxStack= ", Part(2));
+            // A reset brush stays armed when the surface changes.
+            Run("click Colour", "click Red", "click Reset brush to stock", "click Region", "key P");
             Assert.Contains("rdxStack= ", Part(2));
         }
 
@@ -211,17 +215,19 @@ namespace ReforgedRedux.Tests
                 Assert.Equal(w0.width, Ctl("Reforged Redux v1.1.2").Rect.width, 1);
 
                 Vector2 g = Ctl("::").Rect.center;
-                Drag(g, g + new Vector2(100f, 40f));
+                Run(Invariant($"drag {g.x} {g.y} {g.x + 100f} {g.y + 40f}"));
                 Rect w1 = Ctl("Reforged Redux v1.1.2").Rect;
                 Assert.InRange(w1.width, w0.width + 98f, w0.width + 101f);
                 Assert.InRange(w1.height, w0.height + 38f, w0.height + 41f);
                 Assert.Contains("winW = " + w1.width.ToString(System.Globalization.CultureInfo.InvariantCulture), Cfg());
 
-                Vector2 top = new Vector2(w1.x + 100f, w1.y + 8f);
-                Drag(top, top + new Vector2(-50f, 30f));
+                Run(Invariant($"drag {w1.x + 100f} {w1.y + 8f} {w1.x + 50f} {w1.y + 38f}"));
                 Rect w2 = Ctl("Reforged Redux v1.1.2").Rect;
                 Assert.Equal(w1.x - 50f, w2.x, 1);
                 Assert.Equal(w1.y + 30f, w2.y, 1);
+                Assert.True(InputLockManager.Locks.ContainsKey("ReforgedReduxWindow"));
+                Run(Invariant($"mouse {w1.xMax - 10f} {w1.y + 10f}"));
+                Assert.False(InputLockManager.Locks.ContainsKey("ReforgedReduxWindow"));
 
                 Assert.True(Shows("Whole vessel paints every part."));
                 Run("click Show Help");
@@ -232,11 +238,13 @@ namespace ReforgedRedux.Tests
             {
                 if (Ctl("Show Help").Value != "True") Run("click Show Help");
                 Rect w = Ctl("Reforged Redux v1.1.2").Rect;
-                Drag(Ctl("::").Rect.center, Ctl("::").Rect.center + new Vector2(361f - w.width, 521f - w.height));
+                Vector2 c = Ctl("::").Rect.center;
+                Run(Invariant($"drag {c.x} {c.y} {c.x + 361f - w.width} {c.y + 521f - w.height}"));
             }
         }
 
-        // P14: Presets.cfg is read when the painter starts (once per process) and written back whole.
+        // P14: Presets.cfg is read when the painter starts (once per process) and written back whole; a first
+        // start without it shows the default pins.
         [Fact]
         public void PresetsFileIsReadAtStartAndWrittenBack()
         {
@@ -245,6 +253,11 @@ namespace ReforgedRedux.Tests
             string path = KSPUtil.ApplicationRootPath + "GameData/ReforgedRedux/PluginData/Presets.cfg", before = File.ReadAllText(path);
             try
             {
+                File.Delete(path);
+                Reload();
+                Run("toolbar", "click Dirt");
+                Assert.True(Shows("Favorites"));
+
                 File.WriteAllText(path, "key_undo = Ctrl+Shift+F5\nuiScale = 2\ncacheLimitMB = 300\nsymPaint = True\n" +
                     "REDUX_PRESET\n{\nname = Shiny\ntype = finish\nmetal = 0.5\nsmooth = 0.9\n}\n" +
                     "REDUX_PRESET\n{\nname = Teal\ntype = color\nr = 0\ng = 0.5\nb = 0.5\n}\n" +
@@ -281,6 +294,7 @@ namespace ReforgedRedux.Tests
         private static void Reload()
         {
             typeof(ReforgedPainter).GetField("presetsLoaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            ((System.Collections.IList)typeof(ReforgedPainter).GetField("pinned", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Host.Scene(GameScenes.EDITOR, null);
         }
 
@@ -393,18 +407,6 @@ namespace ReforgedRedux.Tests
             Run("click Reset to defaults");
             Assert.False(Ctl("Save changes").Enabled);
             Assert.True(Shows("Close"));
-        }
-
-        // Holds the left button from one point to another, as a mouse drag does.
-        private static void Drag(Vector2 from, Vector2 to)
-        {
-            Input.SetMouseButton(0, true);
-            GuiHost.QueueEvent(new Event { type = EventType.MouseDown, mousePosition = from });
-            GuiHost.QueueEvent(new Event { type = EventType.MouseDrag, mousePosition = to });
-            Host.Frames(1);
-            Input.SetMouseButton(0, false);
-            GuiHost.QueueEvent(new Event { type = EventType.MouseUp, mousePosition = to });
-            Host.Frames(2);
         }
     }
 }
