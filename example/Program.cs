@@ -44,7 +44,7 @@ namespace ReforgedRedux.Example
                     Host.Frames(1);
                     break;
                 case "type": GuiHost.Type(int.Parse(w[1].Substring(1)), rest.Substring(w[1].Length).Trim()); Host.Frames(1); break;
-                case "slide": GuiHost.Slide(int.Parse(w[1].Substring(1)), float.Parse(w[2], CultureInfo.InvariantCulture)); Host.Frames(1); break;
+                case "slide": GuiHost.Slide(int.Parse(w[1].Substring(1)), F(w[2])); Host.Frames(1); break;
                 case "key": Key(w); break;
                 case "mouse": Mouse(w); break;
                 case "drag": Host.Drag(new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[3]), F(w[4]))); break;
@@ -88,7 +88,7 @@ namespace ReforgedRedux.Example
         // Moves the mouse to X Y (from the top-left, as the windows are laid out); with a button, clicks it there.
         private static void Mouse(string[] w)
         {
-            float x = float.Parse(w[1], CultureInfo.InvariantCulture), y = float.Parse(w[2], CultureInfo.InvariantCulture);
+            float x = F(w[1]), y = F(w[2]);
             Input.mousePosition = new Vector3(x, Screen.height - y, 0f);
             if (w.Length > 3)
             {

@@ -17,7 +17,6 @@ namespace ReforgedRedux.Tests
         string root;
 
         static void Has(int i, string s) { string d = Part(i); Assert.True(d.Contains(s), "part " + i + " lacks " + s + ":\n" + d); }
-        string Presets() { string p = Path.Combine(root, "GameData/ReforgedRedux/PluginData/Presets.cfg"); return File.Exists(p) ? File.ReadAllText(p) : ""; }
         static GuiHost.Control Ctl(string text, string kind = "Button") { return GuiHost.Controls.FirstOrDefault(c => c.Kind == kind && Plain(c.Text) == text); }
         // The first control of a kind after the one with the text (a slider after its label, X after a preset).
         static GuiHost.Control After(string text, string kind)

@@ -12,7 +12,6 @@ namespace ReforgedRedux.Tests
     // Painter jobs P8-P14, driven from the example host as a user would, then the rules they rest on.
     public class PainterToolsTests
     {
-        private static string Cfg() { return File.ReadAllText(KSPUtil.ApplicationRootPath + "GameData/ReforgedRedux/PluginData/Presets.cfg"); }
         private static bool Shows(string text) { return GuiHost.Controls.Any(c => c.Text.Contains(text)); }
         private static GuiHost.Control Ctl(string text) { return GuiHost.Controls.First(c => c.Text == text || c.Text == "<b>" + text + "</b>"); }
         private static string Posted() { return string.Join("\n", ScreenMessages.Posted); }
@@ -54,14 +53,14 @@ namespace ReforgedRedux.Tests
             Run("click Dirt", "click Soot", "hover 1", "key P", "click Combo");
             Run("type #" + Ctl("My combo").Index + " Sooty", "click Save hovered part's combo +");
             Assert.Contains("Saved combo: Sooty", Posted());
-            Assert.Contains("name = Sooty", Cfg());
-            Assert.Contains("recipe = soot", Cfg());
+            Assert.Contains("name = Sooty", Presets());
+            Assert.Contains("recipe = soot", Presets());
             Assert.DoesNotContain("soot", Part(2));
             Run("hover 2", "click Sooty", "key P");
             Assert.Contains("soot:", Part(2));
             Run("click #" + (Ctl("Sooty").Index + 1));
             Assert.DoesNotContain(GuiHost.Controls, c => c.Text == "Sooty");
-            Assert.DoesNotContain("Sooty", Cfg());
+            Assert.DoesNotContain("Sooty", Presets());
         }
 
         // P9: a region cut splits the part into a painted and a stock piece; a whole-craft cut paints
@@ -103,7 +102,7 @@ namespace ReforgedRedux.Tests
             try
             {
                 Run("click Dirt", "click Detail through textures", "click Soot", "key P");
-                Assert.Contains("detailThroughTex = True", Cfg());
+                Assert.Contains("detailThroughTex = True", Presets());
                 Assert.Contains("rdxTexDetail=True", Part(2));
             }
             finally { Run("click Detail through textures"); }
@@ -182,7 +181,7 @@ namespace ReforgedRedux.Tests
                 Run("click Even paint shine", "click Load painted crafts gradually", "click Cache limit: No limit");
                 Assert.True(Shows("Cache limit: 512 MB"));
                 Run("click Save changes");
-                string cfg = Cfg();
+                string cfg = Presets();
                 Assert.Contains("key_paint = K", cfg);
                 Assert.Contains("evenShine = False", cfg);
                 Assert.Contains("gradualLoad = True", cfg);
@@ -193,8 +192,8 @@ namespace ReforgedRedux.Tests
                 Run("key K");
                 Assert.Contains("rdxColored=True", Part(1));
                 Defaults();
-                Assert.Contains("key_paint = P", Cfg());
-                Assert.Contains("cacheLimitMB = 0", Cfg());
+                Assert.Contains("key_paint = P", Presets());
+                Assert.Contains("cacheLimitMB = 0", Presets());
             }
             finally { Defaults(); }
         }
@@ -210,7 +209,7 @@ namespace ReforgedRedux.Tests
                 Rect w0 = Ctl("Reforged Redux v1.1.2").Rect;
                 Run("click +", "frame");
                 Assert.Equal(w0.width * 1.1f, Ctl("Reforged Redux v1.1.2").Rect.width, 1);
-                Assert.Contains("uiScale = 1.1", Cfg());
+                Assert.Contains("uiScale = 1.1", Presets());
                 Run("click -", "frame");
                 Assert.Equal(w0.width, Ctl("Reforged Redux v1.1.2").Rect.width, 1);
 
@@ -219,7 +218,7 @@ namespace ReforgedRedux.Tests
                 Rect w1 = Ctl("Reforged Redux v1.1.2").Rect;
                 Assert.InRange(w1.width, w0.width + 98f, w0.width + 101f);
                 Assert.InRange(w1.height, w0.height + 38f, w0.height + 41f);
-                Assert.Contains("winW = " + w1.width.ToString(System.Globalization.CultureInfo.InvariantCulture), Cfg());
+                Assert.Contains("winW = " + w1.width.ToString(System.Globalization.CultureInfo.InvariantCulture), Presets());
 
                 Run(Invariant($"drag {w1.x + 100f} {w1.y + 8f} {w1.x + 50f} {w1.y + 38f}"));
                 Rect w2 = Ctl("Reforged Redux v1.1.2").Rect;
@@ -232,7 +231,7 @@ namespace ReforgedRedux.Tests
                 Assert.True(Shows("Whole vessel paints every part."));
                 Run("click Show Help");
                 Assert.False(Shows("Whole vessel paints every part."));
-                Assert.Contains("showText = False", Cfg());
+                Assert.Contains("showText = False", Presets());
             }
             finally
             {
@@ -280,7 +279,7 @@ namespace ReforgedRedux.Tests
                 Assert.Equal("Ctrl+Shift+F5", GuiHost.Controls[Row("Undo")].Text);
                 Assert.True(Shows("Cache limit: No limit"));
                 Run("click Show Help", "click Show Help");
-                string cfg = Cfg();
+                string cfg = Presets();
                 Assert.Contains("key_undo = Ctrl+Shift+F5", cfg);
                 Assert.Contains("uiScale = 1.6", cfg);
                 Assert.Contains("recipe = grime;tint#FF0000", cfg);
@@ -310,13 +309,13 @@ namespace ReforgedRedux.Tests
             Assert.Contains("Ignored: tankL.", Posted());
             Assert.Contains("KSP/Bumped _MainTex 64x64 centre #8C6673", Part(1));
             Assert.True(Shows("Ignored parts:"));
-            Assert.Contains("REDUX_IGNORE", Cfg());
+            Assert.Contains("REDUX_IGNORE", Presets());
             Run("key P");
             Assert.Contains("Spot: 'Red' -> 0 parts", Posted());
             Run("click x");
             Assert.Contains("tankL can be painted again.", Posted());
             Assert.Contains("centre #CD2323", Part(1));
-            Assert.DoesNotContain("REDUX_IGNORE", Cfg());
+            Assert.DoesNotContain("REDUX_IGNORE", Presets());
 
             string cache = KSPUtil.ApplicationRootPath + "GameData/ReforgedRedux/PluginData/BakeCache";
             Assert.NotEmpty(Directory.GetFiles(cache, "*.png"));
@@ -338,7 +337,7 @@ namespace ReforgedRedux.Tests
                 Assert.DoesNotContain("mass=0.75 ", Part(1));
                 Run("click Settings", "click Heat tiles add weight", "click Heat tiles add heat tolerance", "click Low VRAM mode", "click Save changes", "frame 2");
                 Assert.Contains("mass=0.75 maxTemp=1200", Part(1));
-                Assert.Contains("lowVram = True", Cfg());
+                Assert.Contains("lowVram = True", Presets());
             }
             finally { Defaults(); }
         }

@@ -11,6 +11,7 @@ namespace ReforgedRedux.Tests
         // Host commands, one a line, as the start reads them.
         internal static void Run(params string[] lines) { foreach (string l in lines) Program.Run(l); }
         internal static string Part(int i) { return Host.Describe(Host.Parts[i]); }
+        internal static string Presets() { return File.ReadAllText(KSPUtil.ApplicationRootPath + "GameData/ReforgedRedux/PluginData/Presets.cfg"); }
 
         internal static string Repo()
         {
