@@ -393,6 +393,8 @@ namespace ReforgedRedux
             // Only materials and meshes this module created are destroyed.
             for (int i = 0; i < created.Count; i++) if (created[i] != null) Destroy(created[i]);
             created.Clear();
+            foreach (var kv in pristine) { for (int i = 0; i < kv.Value.Length; i++) if (kv.Value[i] != null) Destroy(kv.Value[i]); }
+            pristine.Clear();
             for (int i = 0; i < splitMeshes.Count; i++) if (splitMeshes[i] != null) Destroy(splitMeshes[i]);
             splitMeshes.Clear();
         }

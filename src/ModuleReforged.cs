@@ -958,6 +958,10 @@ namespace ReforgedRedux
             for (int i = 0; i < created.Count; i++)
                 if (created[i] != null) Destroy(created[i]);
             created.Clear();
+            foreach (var kv in pristine)
+                for (int i = 0; i < kv.Value.Length; i++)
+                    if (kv.Value[i] != null) Destroy(kv.Value[i]);
+            pristine.Clear();
             FreeSplitMeshes();
         }
 

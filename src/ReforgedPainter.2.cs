@@ -389,7 +389,7 @@ namespace ReforgedRedux
 			{
 				brushKind = 6;
 				brushLabel = Loc.T("#RDX_LblResetStock", "Reset to stock");
-				brIcon = null; lastArm = null;
+				brIcon = null; brIconTint = Color.white; lastArm = null;
 			}
 			else if (show && capturing < 0 && !TypingInMenu() && BindDown("paint") && brushKind != 0)
 			{

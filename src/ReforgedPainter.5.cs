@@ -415,7 +415,7 @@ namespace ReforgedRedux
             if (GUILayout.Button(Loc.T("#RDX_ResetBrush", "Reset brush to stock"), GUILayout.Height(22f)))
             {
                 brushKind = 6; brushLabel = Loc.T("#RDX_LblResetStock", "Reset to stock");
-                brIcon = null; lastArm = null;
+                brIcon = null; brIconTint = Color.white; lastArm = null;
             }
         }
 

@@ -239,9 +239,6 @@ namespace ReforgedRedux
                         userCombo.Add(cb);
                     }
                 }
-                // Defaults are seeded only when the file has no REDUX_COMBO node at all; a file
-                // whose combo nodes were all dropped as unnamed or dead keeps an empty combo list.
-                if (cbNodes.Length == 0) AddDefaultCombos();
                 ConfigNode[] pn = config.GetNodes("REDUX_PRESET");
                 int i = 0;
                 while (i < pn.Length)
@@ -260,6 +257,11 @@ namespace ReforgedRedux
                     if (pr.isColor) userColor.Add(pr); else userFinish.Add(pr);
                     i++;
                 }
+                // Defaults are seeded only when the file has no REDUX_COMBO node at all; a file
+                // whose combo nodes were all dropped as unnamed or dead keeps an empty combo list.
+                // They come after the saved presets, so the default finish is added only when no
+                // finish was loaded.
+                if (cbNodes.Length == 0) AddDefaultCombos();
                 // A default finish is added only if no finish preset was loaded; colour presets do
                 // not count.
                 AddDefaultFinish();

@@ -261,7 +261,7 @@ namespace ReforgedRedux
                 meshPick = false;
                 DoMeshPick(Input.mousePosition);
             }
-            else if (show && Input.GetKeyDown(KeyCode.P) && brushKind != 0)
+            else if (show && GUIUtility.keyboardControl == 0 && Input.GetKeyDown(KeyCode.P) && brushKind != 0)
             {
                 // Marks the preview as applied so the fill is swapped for an outline on the next
                 // overlay rebuild.
@@ -1502,6 +1502,7 @@ namespace ReforgedRedux
             {
                 brushKind = 6;
                 brushLabel = "Reset to stock";
+                lastArm = null;
             }
         }
 
@@ -1785,6 +1786,7 @@ namespace ReforgedRedux
                     brIcon = null;
                     brIconTint = Color.white;
                     Arm(7, "Original colour");
+                    lastArm = null;
                 }
             }
             colScroll = GUILayout.BeginScrollView(colScroll, false, true, GUIStyle.none, GUI.skin.verticalScrollbar,
@@ -2295,8 +2297,6 @@ namespace ReforgedRedux
                     if (!string.IsNullOrEmpty(c.name) &&
                         (!string.IsNullOrEmpty(c.recipe) || c.hasFinish || c.hasColor)) userCombo.Add(c);
                 }
-                // A file without combo nodes gets the example combos.
-                if (cn.Length == 0) AddDefaultCombos();
                 ConfigNode[] kids = root.GetNodes("REDUX_PRESET");
                 for (int i = 0; i < kids.Length; i++)
                 {
@@ -2311,6 +2311,9 @@ namespace ReforgedRedux
                     if (string.IsNullOrEmpty(pr.name)) continue;
                     if (pr.isColor) userColor.Add(pr); else userFinish.Add(pr);
                 }
+                // A file without combo nodes gets the example combos, after the saved presets, so
+                // the example finish is added only when no finish was loaded.
+                if (cn.Length == 0) AddDefaultCombos();
                 AddDefaultFinish();
                 ConfigNode[] pn = root.GetNodes("REDUX_PIN");
                 for (int i = 0; i < pn.Length; i++)

@@ -243,7 +243,8 @@ namespace ReforgedRedux.Tests
         }
 
         // P14: Presets.cfg is read when the painter starts (once per process) and written back whole; a first
-        // start without it shows the default pins.
+        // start without it shows the default pins, and a file without combos gets the default combos but keeps
+        // the default finish out beside a saved one.
         [Fact]
         public void PresetsFileIsReadAtStartAndWrittenBack()
         {
@@ -285,6 +286,13 @@ namespace ReforgedRedux.Tests
                 Assert.Contains("recipe = grime;tint#FF0000", cfg);
                 Assert.Contains("name = Teal\n\ttype = color", cfg);
                 Assert.DoesNotContain("Dead", cfg);
+
+                File.WriteAllText(path, "REDUX_PRESET\n{\nname = Shiny\ntype = finish\n}\n");
+                Reload();
+                Run("toolbar");
+                Assert.False(Shows("VALVILOR's most used"));
+                Run("click Combo");
+                Assert.True(Shows("VALVILOR's Soot Marks"));
             }
             finally { File.WriteAllText(path, before); Reload(); }
         }
