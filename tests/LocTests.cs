@@ -7,7 +7,7 @@ namespace ReforgedRedux.Tests
 {
     public class LocTests
     {
-        // L1: no loaded translation, so the inline English comes back with its placeholders filled.
+        // No loaded translation, so the inline English comes back with its placeholders filled.
         [Fact]
         public void MissingTagFallsBackToEnglish()
         {

@@ -85,7 +85,7 @@ namespace ReforgedRedux.Tests
             AssertRgb(0.55f, 0.4f, 0.45f, Centre(MainTex(r, 1)));
         }
 
-        // J4: a tiles layer over the whole tank adds 8 kg per m2 of its surface and raises its heat limits x2.5.
+        // A tiles layer over the whole tank adds 8 kg per m2 of its surface and raises its heat limits x2.5.
         [Fact]
         public void HeatTilesAddMassAndHeatTolerance()
         {
@@ -106,7 +106,7 @@ namespace ReforgedRedux.Tests
             Assert.Equal(1200.0, p.maxTemp, 3);
         }
 
-        // J2: a saved painted craft comes back painted from its rdx* fields, at once and through the gradual queue.
+        // A saved painted craft comes back painted from its rdx* fields, at once and through the gradual queue.
         [Fact]
         public void SavedPaintRepaintsOnLoad()
         {
@@ -132,7 +132,7 @@ namespace ReforgedRedux.Tests
             finally { ModuleReforged.DeferLoadBakes = was; }
         }
 
-        // J3: a new mesh in the model is painted 0.3 s after the model change, not before.
+        // A new mesh in the model is painted 0.3 s after the model change, not before.
         [Fact]
         public void ModelChangeRebakesAfterSettling()
         {

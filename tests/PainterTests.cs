@@ -10,7 +10,7 @@ using static ReforgedRedux.Tests.TestRoot;
 
 namespace ReforgedRedux.Tests
 {
-    // The painter jobs P1-P7 driven from the example host as a user would, then the rules they rest on.
+    // The painter jobs driven from the example host as a user would, then the rules they rest on.
     public class PainterTests
     {
         const string Main = "Reforged Redux v1.1.2";
@@ -49,7 +49,7 @@ namespace ReforgedRedux.Tests
             Assert.True(Math.Abs(want.r - got.r) <= tol && Math.Abs(want.g - got.g) <= tol && Math.Abs(want.b - got.b) <= tol, "want " + want + " got " + got);
         }
 
-        // P1: the toolbar button shows and hides the window; the toggle key, bound in Settings, does too.
+        // The toolbar button shows and hides the window; the toggle key, bound in Settings, does too.
         [Fact]
         public void ToolbarAndToggleKeyShowAndHideTheWindow()
         {
@@ -83,7 +83,7 @@ namespace ReforgedRedux.Tests
             Assert.Equal("None", After("Show / hide menu", "Button").Text);
         }
 
-        // P2: finishes on the spot brush, with symmetry, with attached parts, Stock, and on the whole vessel.
+        // Finishes on the spot brush, with symmetry, with attached parts, Stock, and on the whole vessel.
         [Fact]
         public void FinishTabPaintsSpotSymmetryAttachedAndVessel()
         {
@@ -102,7 +102,7 @@ namespace ReforgedRedux.Tests
             for (int i = 0; i < 3; i++) Assert.Contains("TU/Metallic _Metal=0.68 _Smoothness=0.93", Part(i));
         }
 
-        // P3: the finish builder previews on the hovered part, saves to Presets.cfg, arms the brush and deletes.
+        // The finish builder previews on the hovered part, saves to Presets.cfg, arms the brush and deletes.
         [Fact]
         public void FinishBuilderPreviewsSavesAppliesAndDeletes()
         {
@@ -123,7 +123,7 @@ namespace ReforgedRedux.Tests
             Assert.DoesNotContain("Test shine", Presets());
         }
 
-        // P4: palette colours paint in Replace and in Overlay; Detail is stored on the paint and in Presets.cfg.
+        // Palette colours paint in Replace and in Overlay; Detail is stored on the paint and in Presets.cfg.
         [Fact]
         public void ColourTabReplaceOverlayDetailAndPalette()
         {
@@ -154,7 +154,7 @@ namespace ReforgedRedux.Tests
             Assert.Equal("100.00", After("Detail", "TextField").Value);
         }
 
-        // P5: the colour builder: hex, SV square, hue bar, RGB, brightness, eyedropper, save, my colours, apply, reset.
+        // The colour builder: hex, SV square, hue bar, RGB, brightness, eyedropper, save, my colours, apply, reset.
         [Fact]
         public void ColourBuilderPicksPreviewsSavesAppliesAndResets()
         {
@@ -193,7 +193,7 @@ namespace ReforgedRedux.Tests
             Assert.DoesNotContain("Test teal", Presets());
         }
 
-        // P6: metal swatches show their metal's colour, a metal paints colour and finish; heat mixed and linear arm their files.
+        // Metal swatches show their metal's colour, a metal paints colour and finish; heat mixed and linear arm their files.
         [Fact]
         public void MetalsTabPaintsMetalsAndHeatDiscoloration()
         {
@@ -217,7 +217,7 @@ namespace ReforgedRedux.Tests
             Has(0, "rdxStack=Reforged/FtPrimedC:whole:90");
         }
 
-        // P7: the weather list comes from the Weather folder; search, pins, strength, pattern size, a pattern and a tinted look.
+        // The weather list comes from the Weather folder; search, pins, strength, pattern size, a pattern and a tinted look.
         [Fact]
         public void DirtTabListsSearchesPinsAndPaints()
         {

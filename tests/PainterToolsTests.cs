@@ -9,7 +9,7 @@ using static ReforgedRedux.Tests.TestRoot;
 
 namespace ReforgedRedux.Tests
 {
-    // Painter jobs P8-P14, driven from the example host as a user would, then the rules they rest on.
+    // The painter's tools, driven from the example host as a user would, then the rules they rest on.
     public class PainterToolsTests
     {
         private static bool Shows(string text) { return GuiHost.Controls.Any(c => c.Text.Contains(text)); }
@@ -45,7 +45,7 @@ namespace ReforgedRedux.Tests
             return t.GetPixel(x, y);
         }
 
-        // P8: a painted part's combo is saved by name, arms onto another part, and is deleted.
+        // A painted part's combo is saved by name, arms onto another part, and is deleted.
         [Fact]
         public void ComboTabSavesArmsAndDeletesHoveredCombo()
         {
@@ -63,7 +63,7 @@ namespace ReforgedRedux.Tests
             Assert.DoesNotContain("Sooty", Presets());
         }
 
-        // P9: a region cut splits the part into a painted and a stock piece; a whole-craft cut paints
+        // A region cut splits the part into a painted and a stock piece; a whole-craft cut paints
         // only the parts on its side of the craft.
         [Fact]
         public void RegionCutsPaintPartOfPartAndSideOfCraft()
@@ -81,7 +81,7 @@ namespace ReforgedRedux.Tests
             Assert.Contains("Vessel: 'Blue / region' -> 2 parts", Posted());
         }
 
-        // P9 rules: keep shiny spares the bright block, the Original filter paints the base, detail through
+        // Rules of the region cut: keep shiny spares the bright block, the Original filter paints the base, detail through
         // textures is saved and stamped on new weathering, and the preview follows the hovered part unless
         // pinned with the pin button (right mouse).
         [Fact]
@@ -117,7 +117,7 @@ namespace ReforgedRedux.Tests
             Assert.Empty(Graphics.Drawn);
         }
 
-        // P10: undo and redo from the arrow buttons and from keys bound in Settings.
+        // Undo and redo from the arrow buttons and from keys bound in Settings.
         [Fact]
         public void UndoRedoFromButtonsAndBoundKeys()
         {
@@ -143,7 +143,7 @@ namespace ReforgedRedux.Tests
             finally { Defaults(); }
         }
 
-        // P11: each button of the reset row undoes its own kind of paint; a reset brush stays armed.
+        // Each button of the reset row undoes its own kind of paint; a reset brush stays armed.
         [Fact]
         public void ResetRowRemovesEachKindOfPaint()
         {
@@ -169,7 +169,7 @@ namespace ReforgedRedux.Tests
             Assert.Contains("rdxStack= ", Part(2));
         }
 
-        // P12: settings are drafted, saved to Presets.cfg and take effect (a rebound paint key).
+        // Settings are drafted, saved to Presets.cfg and take effect (a rebound paint key).
         [Fact]
         public void SettingsWindowSavesRebindsAndToggles()
         {
@@ -198,7 +198,7 @@ namespace ReforgedRedux.Tests
             finally { Defaults(); }
         }
 
-        // P13: +/- scale the drawn window, the corner grip resizes it, a drag moves it, and the help
+        // The +/- buttons scale the drawn window, the corner grip resizes it, a drag moves it, and the help
         // toggle hides the hints; the size and scale go to Presets.cfg.
         [Fact]
         public void UiScaleResizeDragAndHelpToggle()
@@ -242,7 +242,7 @@ namespace ReforgedRedux.Tests
             }
         }
 
-        // P14: Presets.cfg is read when the painter starts (once per process) and written back whole; a first
+        // Presets.cfg is read when the painter starts (once per process) and written back whole; a first
         // start without it shows the default pins, and a file without combos gets the default combos but keeps
         // the default finish out beside a saved one.
         [Fact]
@@ -305,7 +305,7 @@ namespace ReforgedRedux.Tests
             Host.Scene(GameScenes.EDITOR, null);
         }
 
-        // P12, troubleshooting: report and ignore a hovered part with the pick button, un-ignore it from
+        // Troubleshooting settings: report and ignore a hovered part with the pick button, un-ignore it from
         // the list; the cache readout and clear.
         [Fact]
         public void SettingsReportIgnoreAndClearCache()
@@ -333,7 +333,7 @@ namespace ReforgedRedux.Tests
             Assert.Contains("Paint cache cleared.", Posted());
         }
 
-        // P12, gameplay: heat tiles' weight and heat tolerance follow their settings once saved.
+        // Gameplay settings: heat tiles' weight and heat tolerance follow their settings once saved.
         [Fact]
         public void HeatTileSettingsChangeMassAndHeat()
         {

@@ -7,7 +7,7 @@ using static ReforgedRedux.Tests.ModuleTests;
 
 namespace ReforgedRedux.Tests
 {
-    // The bake caches (J1 janitor, W1 disk cache) and the rules the bakes rest on.
+    // The bake caches (the janitor and the disk cache) and the rules the bakes rest on.
     public class WeatherCacheTests
     {
         static string CacheDir(string root) { return Path.Combine(root, "GameData/ReforgedRedux/PluginData/BakeCache"); }
@@ -20,7 +20,7 @@ namespace ReforgedRedux.Tests
             return f;
         }
 
-        // J1: the scene-change request destroys the bakes, empties the load queue and trims the disk cache.
+        // The scene-change request destroys the bakes, empties the load queue and trims the disk cache.
         [Fact]
         public void SceneChangeClearsBakesQueueAndTrimsDisk()
         {
@@ -48,7 +48,7 @@ namespace ReforgedRedux.Tests
             }
         }
 
-        // W1: a bake lands on disk, comes back from the file once memory is cleared (no new file), and
+        // A bake lands on disk, comes back from the file once memory is cleared (no new file), and
         // the scene change trims the oldest files until the cache is under the limit.
         [Fact]
         public void BakeIsWrittenReusedFromDiskAndTrimmed()
