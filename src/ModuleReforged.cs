@@ -904,10 +904,10 @@ namespace ReforgedRedux
             // Tiling is copied onto the pristine copies first, because every pass is built from
             // them.
             RefreshPristineTiling();
-            var versions = new System.Collections.Generic.List<int>();
+            var meshIds = new System.Collections.Generic.List<int>();
             // The instance IDs of the original meshes tell WeatherCache which shapes to forget.
-            foreach (var kv in origMesh) if (kv.Value != null) versions.Add(kv.Value.GetInstanceID());
-            WeatherCache.ForgetShape(part, versions);
+            foreach (var kv in origMesh) if (kv.Value != null) meshIds.Add(kv.Value.GetInstanceID());
+            WeatherCache.ForgetShape(part, meshIds);
             if (Active) Rebuild();
             UpdateHeatBuff();
         }
@@ -1015,16 +1015,16 @@ namespace ReforgedRedux
             bool input = m.IsKeywordEnabled("TU_RECOLOR_INPUT") || m.IsKeywordEnabled("TU_RECOLOR_NORM_INPUT");
             bool specRaw = m.IsKeywordEnabled("TU_STOCK_SPEC");
             UnityEngine.Vector4 one = new UnityEngine.Vector4(1, 1, 1, 0);
-            UnityEngine.Texture2D flat, newNut;
+            UnityEngine.Texture2D flat, newMetalGloss;
             if (!WeatherCache.FlattenTu(m.GetTexture(IdMainTex), TexOf(m, "_MaskTex"), TexOf(m, "_MetallicGlossMap"),
                     TexOf(m, "_MetalGlossNormMask"), TexOf(m, "_MetalGlossInputMask"),
                     normal, input, specRaw,
                     ColOf(m, "_MaskColor1"), ColOf(m, "_MaskColor2"), ColOf(m, "_MaskColor3"),
                     VecOf(m, "_MaskMetallic", UnityEngine.Vector4.zero),
                     VecOf(m, "_DiffuseNorm", one), VecOf(m, "_MetalNorm", one), VecOf(m, "_SmoothnessNorm", one), VecOf(m, "_DetailMult", one),
-                    out flat, out newNut)) return;
+                    out flat, out newMetalGloss)) return;
             m.SetTexture(IdMainTex, flat);
-            if (m.HasProperty(IdMetalGloss)) m.SetTexture(IdMetalGloss, newNut);
+            if (m.HasProperty(IdMetalGloss)) m.SetTexture(IdMetalGloss, newMetalGloss);
             string[] kws = m.shaderKeywords;
             if (kws == null) return;
             for (int i = 0; i < kws.Length; i++)
@@ -1492,7 +1492,7 @@ namespace ReforgedRedux
                 return;
             }
             WeatherCache.PaintDetailCur = rdxPaintDetail;
-            WeatherCache.TexSkipCur = rdxTexDetail;
+            WeatherCache.TexDetailCur = rdxTexDetail;
             RebuildInner();
             FixDecals();
             if (WeatherCache.NeedSweep()) SweepCaches();
@@ -2075,8 +2075,8 @@ namespace ReforgedRedux
             FlattenRecolor(m);
             if (!z.finish && AutoStock(z.colored, z.cmode))
             {
-                Shader stu = ActiveTuShader();
-                if (stu != null && m.shader != stu) ApplyStockFinish(m, stu);
+                Shader tu = ActiveTuShader();
+                if (tu != null && m.shader != tu) ApplyStockFinish(m, tu);
             }
             if (!m.HasProperty(IdMainTex)) return m;
             Texture main = m.GetTexture(IdMainTex);

@@ -236,7 +236,7 @@ namespace ReforgedRedux
 				if (pickId != null && pickPart != null && parts[i].partInfo != pickPart.partInfo) continue;   // mesh pick: only parts of the picked part's type
 				mr.rdxKeepShiny = uiKeepShiny;
 				if (paintTintApplies) mr.rdxPaintDetail = WeatherCache.PaintDetail;   // new paints honour the "Colour detail" setting
-				if (texDetailApplies) mr.rdxTexDetail = WeatherCache.TexSkipDetail;   // new weathering honours the "Texture detail" setting
+				if (texDetailApplies) mr.rdxTexDetail = WeatherCache.TexDetail;   // new weathering honours the "Texture detail" setting
 				bool onWhole = regWhole && pickId == null && !meshPick && mr.Active;
 				// undivided whole-vessel paints fill the drawn mesh wholesale
 				if (onWhole && regShineSpot == 0)

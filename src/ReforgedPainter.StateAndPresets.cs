@@ -163,7 +163,7 @@ namespace ReforgedRedux
                 string cr = config.GetValue("colorReplace");
                 if (cr != null) WeatherCache.ColorReplace = (cr != "False");
                 string td = config.GetValue("detailThroughTex");
-                if (td != null) WeatherCache.TexSkipDetail = (td == "True");
+                if (td != null) WeatherCache.TexDetail = (td == "True");
                 float wst;
                 if (float.TryParse(config.GetValue("winW"), out wst) && wst > 0f)
                     savedWinW = Mathf.Clamp(wst, 300f, 700f);
@@ -319,7 +319,7 @@ namespace ReforgedRedux
                 cfg.AddValue("showText", showHints);
                 cfg.AddValue("paintDetail", WeatherCache.PaintDetail);
                 cfg.AddValue("colorReplace", WeatherCache.ColorReplace);
-                cfg.AddValue("detailThroughTex", WeatherCache.TexSkipDetail);
+                cfg.AddValue("detailThroughTex", WeatherCache.TexDetail);
                 cfg.AddValue("winW", savedWinW);
                 cfg.AddValue("winH", savedWinH);
                 cfg.AddValue("uiScale", uiScale);

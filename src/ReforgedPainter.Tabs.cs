@@ -466,8 +466,8 @@ namespace ReforgedRedux
         }
         private void DrawDetailThroughTex()
         {
-            bool td = GUILayout.Toggle(WeatherCache.TexSkipDetail, Loc.T("#RDX_DetailThroughTex", "Detail through textures"));
-            if (td != WeatherCache.TexSkipDetail) { WeatherCache.TexSkipDetail = td; settingsDirty = true; }
+            bool td = GUILayout.Toggle(WeatherCache.TexDetail, Loc.T("#RDX_DetailThroughTex", "Detail through textures"));
+            if (td != WeatherCache.TexDetail) { WeatherCache.TexDetail = td; settingsDirty = true; }
             Hint(Loc.T("#RDX_HintDetailTex", "On: panel lines and edges stay visible through\nweathering. Off: textures cover everything."));
         }
         private void DrawComboTab()

@@ -137,13 +137,13 @@ namespace ReforgedRedux.Tests
             src.SetPixels(px);
             src.Apply();
             float detail = WeatherCache.PaintDetailCur;
-            bool skip = WeatherCache.TexSkipCur, low = WeatherCache.LowVram;
+            bool texDetail = WeatherCache.TexDetailCur, low = WeatherCache.LowVram;
             Texture nb;
             Func<string, Texture2D> bake = s => (Texture2D)WeatherCache.Baked(src, null, s, null, 1f, out nb);
             try
             {
                 WeatherCache.PaintDetailCur = 1f;
-                WeatherCache.TexSkipCur = false;
+                WeatherCache.TexDetailCur = false;
                 WeatherCache.LowVram = false;
                 Texture2D a = bake("paint#FF0000:whole:2");
                 Assert.Same(a, bake("paint#FF0000:whole:2"));
@@ -155,9 +155,9 @@ namespace ReforgedRedux.Tests
                 Assert.True(a.GetPixel(0, 10).r < 0.7f);
                 Assert.Equal(1f, flat.GetPixel(0, 10).r, 2);
                 WeatherCache.PaintDetailCur = 1f;
-                WeatherCache.TexSkipCur = true;
+                WeatherCache.TexDetailCur = true;
                 Assert.NotSame(a, bake("paint#FF0000:whole:2"));
-                WeatherCache.TexSkipCur = false;
+                WeatherCache.TexDetailCur = false;
                 WeatherCache.LowVram = true;
                 Texture2D lo = bake("paint#FF0000:whole:2");
                 Assert.NotSame(a, lo);
@@ -168,7 +168,7 @@ namespace ReforgedRedux.Tests
             finally
             {
                 WeatherCache.PaintDetailCur = detail;
-                WeatherCache.TexSkipCur = skip;
+                WeatherCache.TexDetailCur = texDetail;
                 WeatherCache.LowVram = low;
             }
         }
