@@ -1127,8 +1127,8 @@ namespace ReforgedRedux
             if (!TargetPainted()) { regShineSpot = 2; return; } // nothing underneath yet
             string[] labels = new string[] { "New", "Original", "Whole" };
             if (GUILayout.Button("Extra filters  (" + labels[regShineSpot].ToLower() + ")",
-                    GUILayout.Height(20f))) coversOpen = !coversOpen;
-            if (coversOpen)
+                    GUILayout.Height(20f))) filtersOpen = !filtersOpen;
+            if (filtersOpen)
             {
                 regShineSpot = GUILayout.Toolbar(regShineSpot, labels);
                 Hint("New = only paints over the new textures youve applied.  Original = only paints over the original texture, not the new ones.  Whole = the whole part.");
@@ -1760,7 +1760,7 @@ namespace ReforgedRedux
             if (uiKeepShiny) Hint("Shiny spots (windows/chrome) stay unpainted;\ncolour & dirt fill around them.");
         }
         // ---- Colour tab -----------------------------------------------------
-        bool coversOpen = false;     // the New/Original/Whole row is tucked away
+        bool filtersOpen = false;     // the New/Original/Whole row is tucked away
         void DrawColourTab()
         {
             if (DrawRegion()) ReArm();

@@ -31,9 +31,8 @@ namespace ReforgedRedux
 				// Reading vertices and triangles needs a readable mesh, so unreadable meshes are
 				// skipped.
 				if (m == null || !m.isReadable) continue;
-				Mesh mesh = m;
-				var vs = mesh.vertices; Transform rt = r.transform;
-				for (int sub = 0; sub < mesh.subMeshCount; sub++) { var tri = mesh.GetTriangles(sub);
+				var vs = m.vertices; Transform rt = r.transform;
+				for (int sub = 0; sub < m.subMeshCount; sub++) { var tri = m.GetTriangles(sub);
 					for (int i = 0; i + 2 < tri.Length; i += 3) {
 						// The nearest hit over all renderers and submeshes wins. Because the
 						// comparison is strict, an equal distance keeps the first one found.
@@ -100,7 +99,7 @@ namespace ReforgedRedux
 			// wider than 22 bits would not round-trip.
 			foreach (var kv in edgeN) if (kv.Value == 1) { idx.Add((int)(kv.Key >> 22)); idx.Add((int)(kv.Key & 0x3FFFFF)); }
 			if (idx.Count == 0) return;
-			var cs = new Color[v.Length]; var hot = new Color(1f, 0.25f, 0.25f, HeatSmooth); for (int i = 0; i < cs.Length; i++) cs[i] = hot;
+			var cs = new Color[v.Length]; var hot = new Color(1f, 0.25f, 0.25f, 0.9f); for (int i = 0; i < cs.Length; i++) cs[i] = hot;
 			// Above 65000 vertices the 16-bit index format can't address every vertex, so 32-bit
 			// indices are used.
 			var mo = new Mesh(); if (v.Length > 65000) mo.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
@@ -223,8 +222,8 @@ namespace ReforgedRedux
             bool texDetailApplies = (brushKind == 3 && !IsColorTok(brTex))
                 || (brushKind == 5 && ((brCombo != null && !string.IsNullOrEmpty(brCombo.recipe)) || StackHasTexLayer(brComboStack)));
             // the region of a cut; none for a whole-vessel paint or a mesh pick
-            string regq = regWhole || pickId != null ? null : CurRegion();
-            bool craftReg = IsCraftTok(regq) && CraftCut(regq);   // the vessel-axis cut is on
+            string region = regWhole || pickId != null ? null : CurRegion();
+            bool craftReg = IsCraftTok(region) && CraftCut(region);   // the vessel-axis cut is on
 			int applied = 0;
 			for (int i = 0; i < parts.Count; i++)
 			{
@@ -381,8 +380,8 @@ namespace ReforgedRedux
 				Arm(4, Loc.T("#RDX_LblCleanWeather", "Clean weathering"));
 				return;
 			}
-			float dm, ds; bool defShine = DefaultShine(WeatherFiles[idx], out dm, out ds);
-			if (defShine)
+			float dm, ds;
+			if (DefaultShine(WeatherFiles[idx], out dm, out ds))
 			{
 				// this pattern has its own shading: paint + shading as one combo (selecting the button applies both)
 				Combo c = new Combo();

@@ -237,7 +237,7 @@ namespace ReforgedRedux
 			{
 				versionLogged = true;
 				// Short log: just name the mod and its version.
-				Debug.Log("[ReforgedRedux] Reforged Materials Redux v1.1.2 loaded");
+				Debug.Log("[ReforgedRedux] Reforged Materials Redux v" + Version + " loaded");
 			}
 			// Window size from saved values is held to 300-700 wide and at most the scaled screen
 			// height.
@@ -324,9 +324,9 @@ namespace ReforgedRedux
 			{
 				for (int k = 1; k <= 6; k++)
 				{
-					// KeyCode.Mouse0 is 323, so k 1..6 checks Mouse1 through Mouse6. The left
-					// button is never captured here.
-					KeyCode mb = (KeyCode)(323 + k);
+					// k 1..6 checks Mouse1 through Mouse6. The left button is never captured
+					// here.
+					KeyCode mb = KeyCode.Mouse0 + k;
 					if (!Input.GetKeyDown(mb)) continue;
 					{
 						KeyBind b = draftBinds[capturing];
@@ -525,8 +525,8 @@ namespace ReforgedRedux
 			else
 			{
 				Vector3 axL;
-				float a0, at, pn;
-				if (!WeatherCache.RegionAxisDir(token, out axL, out a0, out at, out pn)) return;
+				float cutFrac, fadeFrac, heightFrac;
+				if (!WeatherCache.RegionAxisDir(token, out axL, out cutFrac, out fadeFrac, out heightFrac)) return;
 				dir = part.transform.TransformDirection(axL).normalized;
 				up = part.transform.up;
 				// Measure the part's own meshes along the axis and along up,
@@ -558,21 +558,20 @@ namespace ReforgedRedux
 				}
 				// A part with no measurable extent along the axis gets no overlay.
 				if (tMax - tMin < 1e-5f) return;
-				// a0 is a fraction of the measured span. For example, tMin 0, tMax 4 and a0 0.25
-				// put the cut at 1.
-				t0 = tMin + a0 * (tMax - tMin);
-				// The second cut is used only when pn is below 0.999 and the part has height along
-				// up.
-				dual = pn < 0.999f && uMax - uMin > 1e-5f;
-				float u1x = uMin + pn * (uMax - uMin);
-				t1 = u1x;
-				// For example, at 0.2, a0 0.25 and span 4 give 0.2 × 0.75 × 4 = 0.6. The 0.05
-				// floor keeps some blend width when a0 nears 1.
-				thick = at * Mathf.Max(0.05f, 1f - a0) * (tMax - tMin);
+				// cutFrac is a fraction of the measured span. For example, tMin 0, tMax 4 and
+				// cutFrac 0.25 put the cut at 1.
+				t0 = tMin + cutFrac * (tMax - tMin);
+				// The second cut is used only when heightFrac is below 0.999 and the part has
+				// height along up.
+				dual = heightFrac < 0.999f && uMax - uMin > 1e-5f;
+				t1 = uMin + heightFrac * (uMax - uMin);
+				// For example, fadeFrac 0.2, cutFrac 0.25 and span 4 give 0.2 × 0.75 × 4 = 0.6.
+				// The 0.05 floor keeps some blend width when cutFrac nears 1.
+				thick = fadeFrac * Mathf.Max(0.05f, 1f - cutFrac) * (tMax - tMin);
 			}
 
 			// Fill alpha runs from 0.05 at strength 0 to 0.14 at strength 1.
-			float fade = 0.05f + 0.09f * Mathf.Clamp01(regStrength);
+			float fillAlpha = 0.05f + 0.09f * Mathf.Clamp01(regStrength);
 			for (int r = 0; r < rends.Length; r++)
 			{
 				if (rends[r] == null || ModuleReforged.SkipRenderer(rends[r])
@@ -582,22 +581,22 @@ namespace ReforgedRedux
 				if (rp != null && rp != part) continue;   // child parts get their own
 				Mesh sm = ModuleReforged.MeshOf(rends[r]);
 				if (sm == null || !sm.isReadable) continue;
-				List<Vector3> sverts; List<Vector3> snormals; List<Vector4> stangents; List<Vector2> suvs; List<int> sstrays;
-				ModuleReforged.MeshToLists(sm, out sverts, out snormals, out stangents, out suvs, out sstrays);
+				List<Vector3> sverts; List<Vector3> snormals; List<Vector4> stangents; List<Vector2> suvs; List<int> stris;
+				ModuleReforged.MeshToLists(sm, out sverts, out snormals, out stangents, out suvs, out stris);
 				List<int> tris = new List<int>();
-				List<int> refT = new List<int>();
+				List<int> dropTris = new List<int>();
 				List<int> tris2 = null;
 				ModuleReforged.ClipSoup(sverts, snormals, stangents, suvs, rends[r].transform,
-					dir, t0, sstrays, tris, refT);
+					dir, t0, stris, tris, dropTris);
 				List<int> fillTris = tris;
 				if (dual)
 				{
 					tris2 = new List<int>();
-					List<int> refT2 = new List<int>();
+					List<int> dropTris2 = new List<int>();
 					// Negating both the direction and the offset gives the same plane with the
 					// opposite side. The first result is clipped again.
 					ModuleReforged.ClipSoup(sverts, snormals, stangents, suvs, rends[r].transform,
-						-up, -t1, tris, tris2, refT2);
+						-up, -t1, tris, tris2, dropTris2);
 					fillTris = tris2;
 				}
 				// A renderer left with no triangles after clipping adds nothing.
@@ -607,13 +606,13 @@ namespace ReforgedRedux
 				Color[] vcols = new Color[sverts.Count];
 				for (int i = 0; i < vcols.Length; i++)
 				{
-					float a = fade;
+					float a = fillAlpha;
 					if (thick > 1e-4f)
 					{
 						float d = Vector3.Dot(rends[r].transform.TransformPoint(sverts[i]), dir) - t0;
-						// Alpha is 15% of fade at the cut and reaches full fade at one blend width
-						// past it.
-						a = fade * (0.15f + 0.85f * Mathf.Clamp01(d / thick));
+						// Alpha is 15% of fillAlpha at the cut and reaches full fillAlpha at one
+						// blend width past it.
+						a = fillAlpha * (0.15f + 0.85f * Mathf.Clamp01(d / thick));
 					}
 					vcols[i] = new Color(1f, 0.12f, 0.12f, a);
 				}
@@ -652,8 +651,8 @@ namespace ReforgedRedux
 				if (lines.Count > 0)
 				{
 					Color[] lcol = new Color[sverts.Count];
-					Color fat = new Color(1f, 0.2f, 0.2f, 0.85f);
-					for (int i = 0; i < lcol.Length; i++) lcol[i] = fat;
+					Color lineCol = new Color(1f, 0.2f, 0.2f, 0.85f);
+					for (int i = 0; i < lcol.Length; i++) lcol[i] = lineCol;
 					Mesh lm = new Mesh();
 					if (sverts.Count > 65000) lm.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
 					lm.vertices = olocs;

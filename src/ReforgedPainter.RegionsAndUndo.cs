@@ -17,10 +17,10 @@ namespace ReforgedRedux
 			// frame.
 			if (tok == craftCutTok && Time.frameCount == craftCutFrame) return ccOk;
 			craftCutTok = tok; craftCutFrame = Time.frameCount; ccOk = false;
-			Vector3 dir; float w, h, v;
+			Vector3 dir; float cut, fade, height;
 			// The first character of the token is swapped for 'g' to form the cache key, so tok
 			// must hold at least one character.
-			if (!WeatherCache.RegionAxisDir("g" + tok.Substring(1), out dir, out w, out h, out v)) return false;
+			if (!WeatherCache.RegionAxisDir("g" + tok.Substring(1), out dir, out cut, out fade, out height)) return false;
 			List<Part> parts = GetParts();
 			if (parts.Count == 0) return false;
 			// In the editor the axis is already in world space and up is world up. In flight it is
@@ -39,16 +39,17 @@ namespace ReforgedRedux
 			for (int i = 0; i < parts.Count; i++)
 				if (parts[i] != null) CraftExtentPart(parts[i], ref hMin, ref hMax, ref vMin, ref vMax);
 			if (hMax - hMin < 0.0001f) return false;
-			// Cut sits at fraction w of the horizontal extent, and the fade band is h of the span
-			// beyond it. Example: hMin -2, hMax 3, w 0.4 gives ccCw 0 and ccFw = h*3. The 0.0001
-			// floor keeps the band non-zero when the cut is at the far end.
-			ccCw = hMin + w * (hMax - hMin); ccFw = h * Mathf.Max(0.0001f, hMax - ccCw);
-			// A height limit is applied only when v is below full and the craft has real vertical
-			// extent.
-			ccUseH = v < 0.999f && vMax - vMin > 0.0001f;
-			// Example: vMin 0, vMax 10, v 0.5 gives ccH 5 and ccFh = h*5.
-			ccH = vMin + v * (vMax - vMin);
-			ccFh = h * Mathf.Max(0.0001f, ccH - vMin);
+			// The cut sits at the fraction cut of the horizontal extent, and the fade band is the
+			// fraction fade of the span beyond it. Example: hMin -2, hMax 3, cut 0.4 gives ccCw 0
+			// and ccFw = fade*3. The 0.0001 floor keeps the band non-zero when the cut is at the far
+			// end.
+			ccCw = hMin + cut * (hMax - hMin); ccFw = fade * Mathf.Max(0.0001f, hMax - ccCw);
+			// A height limit is applied only when height is below full and the craft has real
+			// vertical extent.
+			ccUseH = height < 0.999f && vMax - vMin > 0.0001f;
+			// Example: vMin 0, vMax 10, height 0.5 gives ccH 5 and ccFh = fade*5.
+			ccH = vMin + height * (vMax - vMin);
+			ccFh = fade * Mathf.Max(0.0001f, ccH - vMin);
 			ccOk = true; return true;
 		}
 
@@ -65,17 +66,17 @@ namespace ReforgedRedux
 				if (r == null || !r.enabled || ModuleReforged.SkipRenderer(r)) continue;
 				Part owner = r.GetComponentInParent<Part>();
 				if (owner != null && owner != p) continue; // a nested part's own pass covers it
-				Mesh m = ModuleReforged.MeshOf(r); bool ok = m != null;
+				Mesh m = ModuleReforged.MeshOf(r); bool hasMesh = m != null;
 				// Mesh bounds are in the renderer's local space, while r.bounds is already in
 				// world space. That is why only the mesh case is transformed below.
-				Bounds b = ok ? m.bounds : r.bounds;
+				Bounds b = hasMesh ? m.bounds : r.bounds;
 				for (int k = 0; k < 8; k++)
 				{
 					// Bits 0, 1 and 2 of k pick the sign on x, y and z, so the eight values of k
 					// visit every corner. For example, k = 5 gives (+, -, +).
 					Vector3 lv = b.center +
 						Vector3.Scale(b.extents, new Vector3((k & 1) == 0 ? -1f : 1f, (k & 2) == 0 ? -1f : 1f, (k & 4) == 0 ? -1f : 1f));
-					Vector3 wp = ok ? r.transform.TransformPoint(lv) : lv;
+					Vector3 wp = hasMesh ? r.transform.TransformPoint(lv) : lv;
 					// Inside means at or past the cut along ccW and, when the height limit is on,
 					// at or below ccH along ccU.
 					if (Vector3.Dot(wp, ccW) >= ccCw && (!ccUseH || Vector3.Dot(wp, ccU) <= ccH))
@@ -134,9 +135,9 @@ namespace ReforgedRedux
 			}
 			if (nextSurf == kRegion)
 			{
-				int rsrc = regCraft ? 1 : 0;
-				int nrsrc = GUILayout.Toolbar(rsrc, new string[] { Loc.T("#RDX_RegEachPart", "Each part"), Loc.T("#RDX_RegWholeCraft", "Whole craft") }, new GUILayoutOption[0]);
-				if (nrsrc != rsrc) { regCraft = nrsrc == 1; changed = true; }
+				int scope = regCraft ? 1 : 0;
+				int newScope = GUILayout.Toolbar(scope, new string[] { Loc.T("#RDX_RegEachPart", "Each part"), Loc.T("#RDX_RegWholeCraft", "Whole craft") }, new GUILayoutOption[0]);
+				if (newScope != scope) { regCraft = newScope == 1; changed = true; }
 				if (regCraft) Hint(Loc.T("#RDX_HintRegCraft", "One slice across the whole craft, like the top half\nof a rocket or one side of a plane."));
 				int nr = GUILayout.Toolbar(regAxis, new string[] { Loc.T("#RDX_AxTop", "Top"), Loc.T("#RDX_AxBtm", "Btm"), Loc.T("#RDX_AxFront", "Front"), Loc.T("#RDX_AxBack", "Back"), Loc.T("#RDX_AxLeft", "Left"), Loc.T("#RDX_AxRight", "Right") }, new GUILayoutOption[0]);
 				if (nr != regAxis) { regAxis = nr; changed = true; }
@@ -193,9 +194,9 @@ namespace ReforgedRedux
 			// regShineSpot indexes names directly, so it must stay in 0..2.
 			if (GUILayout.Button(Loc.T("#RDX_ExtraFilters", "Extra filters  (<<1>>)", names[regShineSpot].ToLowerInvariant()),
 					new GUILayoutOption[] { GUILayout.Height(20f) }))
-				coversOpen = !coversOpen;
-			if (!coversOpen) Hint(Loc.T("#RDX_HintFiltersShort", "Limits paint to your new textures, or only the original one."));
-			if (coversOpen)
+				filtersOpen = !filtersOpen;
+			if (!filtersOpen) Hint(Loc.T("#RDX_HintFiltersShort", "Limits paint to your new textures, or only the original one."));
+			if (filtersOpen)
 			{
 				regShineSpot = GUILayout.Toolbar(regShineSpot, names, new GUILayoutOption[0]);
 				Hint(Loc.T("#RDX_HintFilters", "New = only paints over the new textures you've applied.  Original = only paints over the original texture, not the new ones.  Whole = the whole part."));
@@ -347,22 +348,22 @@ namespace ReforgedRedux
 			// Input.mousePosition has y growing upward and IMGUI rects have it growing downward,
 			// so y is flipped before dividing by the scale.
 			Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) / uiScale;
-			bool lockMouseButtons = eyedrop || diagPick || ignorePick;
-			bool hot = show && (lockMouseButtons || win.Contains(m) || (settingsOpen && setWin.Contains(m)));
+			bool lockAll = eyedrop || diagPick || ignorePick;
+			bool hot = show && (lockAll || win.Contains(m) || (settingsOpen && setWin.Contains(m)));
 			// The lock is re-issued when its kind changes, switching between pick and hover, not
 			// only when it is first taken.
-			if (hot && (!inputLocked || lockedEyedrop != lockMouseButtons))
+			if (hot && (!inputLocked || lockedAll != lockAll))
 			{
 				// Pick and eyedrop modes lock every control so the next click reaches only the
 				// tool. Plain hovering uses a lighter lock.
-				if (lockMouseButtons) InputLockManager.SetControlLock(ControlTypes.All, LockId);
+				if (lockAll) InputLockManager.SetControlLock(ControlTypes.All, LockId);
 				else if (HighLogic.LoadedSceneIsEditor) InputLockManager.SetControlLock(ControlTypes.EDITOR_SOFT_LOCK, LockId);
 				else InputLockManager.SetControlLock(ControlTypes.GROUP_GEAR, LockId);
-				inputLocked = true; lockedEyedrop = lockMouseButtons;
+				inputLocked = true; lockedAll = lockAll;
 			}
 			else if (!hot && inputLocked)
 			{
-				InputLockManager.RemoveControlLock(LockId); inputLocked = false; lockedEyedrop = false;
+				InputLockManager.RemoveControlLock(LockId); inputLocked = false; lockedAll = false;
 			}
 		}
 
@@ -426,7 +427,7 @@ namespace ReforgedRedux
 			GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(uiScale, uiScale, 1f));
 
 			win = GUILayout.Window(GetInstanceID(), win, DrawWindow,
-				"Reforged Redux v1.1.2",
+				"Reforged Redux v" + Version,
 				GUILayout.Width(win.width), GUILayout.Height(win.height));
 			if (settingsOpen)
 				setWin = GUILayout.Window(GetInstanceID() + 1, setWin, DrawSettings, Loc.T("#RDX_SettingsTitle", "Reforged Settings"), GUILayout.Width(320f));

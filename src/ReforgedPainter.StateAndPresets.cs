@@ -164,15 +164,15 @@ namespace ReforgedRedux
                 if (cr != null) WeatherCache.ColorReplace = (cr != "False");
                 string td = config.GetValue("detailThroughTex");
                 if (td != null) WeatherCache.TexDetail = (td == "True");
-                float wst;
-                if (float.TryParse(config.GetValue("winW"), out wst) && wst > 0f)
-                    savedWinW = Mathf.Clamp(wst, 300f, 700f);
-                float whh;
-                if (float.TryParse(config.GetValue("winH"), out whh) && whh > 0f)
-                    savedWinH = Mathf.Max(220f, whh);
-                float usc;
-                if (float.TryParse(config.GetValue("uiScale"), out usc) && usc > 0f)
-                    uiScale = Mathf.Clamp(usc, 0.6f, 1.6f);
+                float winW;
+                if (float.TryParse(config.GetValue("winW"), out winW) && winW > 0f)
+                    savedWinW = Mathf.Clamp(winW, 300f, 700f);
+                float winH;
+                if (float.TryParse(config.GetValue("winH"), out winH) && winH > 0f)
+                    savedWinH = Mathf.Max(220f, winH);
+                float scale;
+                if (float.TryParse(config.GetValue("uiScale"), out scale) && scale > 0f)
+                    uiScale = Mathf.Clamp(scale, 0.6f, 1.6f);
                 string gl = config.GetValue("gradualLoad");
                 if (gl != null) ModuleReforged.DeferLoadBakes = (gl == "True");
                 string es = config.GetValue("evenShine");
@@ -370,12 +370,8 @@ namespace ReforgedRedux
             // An empty name field falls back to the localized default name.
             c.name = string.IsNullOrEmpty(comboName) ? Loc.T("#RDX_DefCombo", "My combo") : comboName;
             c.recipe = mr.ComboRecipe();
-            float m, s;
-            c.hasFinish = mr.ComboFinish(out m, out s);
-            c.metal = m; c.smooth = s;
-            float r, g, b;
-            c.hasColor = mr.ComboColor(out r, out g, out b);
-            c.r = r; c.g = g; c.b = b;
+            c.hasFinish = mr.ComboFinish(out c.metal, out c.smooth);
+            c.hasColor = mr.ComboColor(out c.r, out c.g, out c.b);
             // scale goes on the part with the combo so it comes back to size
             c.scale = mr.rdxScale;
             // Same name again updates the old one instead of piling up duplicates

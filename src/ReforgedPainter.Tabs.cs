@@ -108,7 +108,7 @@ namespace ReforgedRedux
         {
             if (hueTex == null)
             {
-                int tw = 120, th = UndoCap;
+                int tw = 120, th = 12;
                 hueTex = new Texture2D(tw, th);
                 Color[] cs = new Color[tw * th];
                 for (int x = 0; x < tw; x++)
@@ -262,8 +262,8 @@ namespace ReforgedRedux
             Rect svR = GUILayoutUtility.GetRect(svS, svH, GUILayout.Width(svS), GUILayout.Height(svH));
             GUI.DrawTexture(svR, svTex, ScaleMode.StretchToFill);
             // A 6 × 6 marker centred on the current saturation and value.
-            Rect known = new Rect(svR.x + pS * svR.width - 3f, svR.y + (1f - pV) * svR.height - 3f, 6f, 6f);
-            GUI.DrawTexture(known, markTex);
+            Rect svMark = new Rect(svR.x + pS * svR.width - 3f, svR.y + (1f - pV) * svR.height - 3f, 6f, 6f);
+            GUI.DrawTexture(svMark, markTex);
 
             Event e = Event.current;
             // Releasing anywhere ends both drags. A drag that started inside keeps tracking
@@ -285,8 +285,8 @@ namespace ReforgedRedux
             float hueH = 18f;
             Rect hueR = GUILayoutUtility.GetRect(svS, hueH, GUILayout.Width(svS), GUILayout.Height(hueH));
             GUI.DrawTexture(hueR, hueTex, ScaleMode.StretchToFill);
-            Rect knownH = new Rect(hueR.x + pH * hueR.width - 1f, hueR.y, 3f, hueR.height);
-            GUI.DrawTexture(knownH, markTex);
+            Rect hueMark = new Rect(hueR.x + pH * hueR.width - 1f, hueR.y, 3f, hueR.height);
+            GUI.DrawTexture(hueMark, markTex);
 
             if (e.type == EventType.MouseDown && hueR.Contains(e.mousePosition)) hueDrag = true;
             if (hueDrag && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag))

@@ -48,7 +48,7 @@ namespace ReforgedRedux
             const int S = 28;
             // The phase offset grows with the variant, so each palette's sphere gets a different
             // swirl pattern.
-            float smooth = variant * HeatSmooth;
+            float phase = variant * 0.9f;
             Color[] stops = HeatPalette(variant);
             tex = new Texture2D(S, S, TextureFormat.RGBA32, false);
             Color[] px = new Color[S * S];
@@ -65,19 +65,19 @@ namespace ReforgedRedux
                     // swatches are lit alike. Texture rows start at the bottom, so positive ny is
                     // the top of the icon.
                     float diff = Mathf.Clamp01(nx * -0.4f + ny * 0.55f + nz * 0.73f);
-                    float busy;
-                    // The linear ramp runs from busy 1 at the bottom edge to 0 at the top.
+                    float t;
+                    // The linear ramp runs from t 1 at the bottom edge to 0 at the top.
                     if (linear)
-                        busy = Mathf.Clamp01(1f - (ny * 0.5f + 0.5f));
+                        t = Mathf.Clamp01(1f - (ny * 0.5f + 0.5f));
                     else
                     {
-                        busy = 0.5f + 0.5f * Mathf.Sin((nx + smooth) * 3.1f
-                            + Mathf.Cos(ny * 2.6f + smooth) * 1.7f + nz * 1.9f);
-                        busy = Mathf.Clamp01(busy * HeatSmooth + ny * 0.08f + 0.05f);
+                        t = 0.5f + 0.5f * Mathf.Sin((nx + phase) * 3.1f
+                            + Mathf.Cos(ny * 2.6f + phase) * 1.7f + nz * 1.9f);
+                        t = Mathf.Clamp01(t * 0.9f + ny * 0.08f + 0.05f);
                     }
                     // The brightness factor spans 0.30 to 1.05, so channels can pass 1. The clamp
                     // below handles that.
-                    Color c = Temper(busy, stops) * (0.30f + 0.75f * diff);
+                    Color c = Temper(t, stops) * (0.30f + 0.75f * diff);
                     float spec = Mathf.Pow(diff, 22f) * 0.85f;
                     px[y * S + x] = new Color(Mathf.Clamp01(c.r + spec), Mathf.Clamp01(c.g + spec), Mathf.Clamp01(c.b + spec), 1f);
                 }
@@ -184,8 +184,7 @@ namespace ReforgedRedux
             if (Event.current.type == EventType.Layout) gridW = win.width; // preview matches the window
             GUILayout.BeginVertical();
             // ---- category tabs
-            int newTab = GUILayout.Toolbar(tab, new[] { Loc.T("#RDX_TabFinish", "Finish"), Loc.T("#RDX_TabColour", "Colour"), Loc.T("#RDX_TabMetals", "Metals"), Loc.T("#RDX_TabDirt", "Dirt"), Loc.T("#RDX_TabCombo", "Combo") });
-            if (newTab != tab) tab = newTab;
+            tab = GUILayout.Toolbar(tab, new[] { Loc.T("#RDX_TabFinish", "Finish"), Loc.T("#RDX_TabColour", "Colour"), Loc.T("#RDX_TabMetals", "Metals"), Loc.T("#RDX_TabDirt", "Dirt"), Loc.T("#RDX_TabCombo", "Combo") });
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("<---", GUILayout.Height(22f))) UndoLast();
             if (GUILayout.Button("--->", GUILayout.Height(22f))) RedoLast();
@@ -272,8 +271,8 @@ namespace ReforgedRedux
             if (GUI.Button(new Rect(24f, win.height - 20f, 18f, 18f), "+", tinyBtn)) scaleReq = 0.1f;
             // Settings button, centred along the bottom edge
             string sLabel = Loc.T("#RDX_Settings", "Settings");
-            float sw_ = Mathf.Max(70f, tinyBtn.CalcSize(new GUIContent(sLabel)).x + 12f);
-            if (GUI.Button(new Rect((win.width - sw_) * 0.5f, win.height - 20f, sw_, 18f),
+            float setBtnW = Mathf.Max(70f, tinyBtn.CalcSize(new GUIContent(sLabel)).x + 12f);
+            if (GUI.Button(new Rect((win.width - setBtnW) * 0.5f, win.height - 20f, setBtnW, 18f),
                 sLabel, tinyBtn))
             {
                 settingsOpen = !settingsOpen;
@@ -428,11 +427,10 @@ namespace ReforgedRedux
             if (GUILayout.Button(Loc.T("#RDX_Stock", "Stock"), GUILayout.Height(26f))) ArmFinish(Loc.T("#RDX_Stock", "Stock"), -1f, 0f);
             for (int i = 0; i < FinLabels.Length; i++)
             {
-                int a = i;
                 GUILayout.BeginHorizontal();
                 ShineSwatch(FinVals[i][0], FinVals[i][1]);
-                if (GUILayout.Button(Loc.N(FinLabels[a]), GUILayout.Height(28f)))
-                    ArmFinish(Loc.N(FinLabels[a]), FinVals[a][0], FinVals[a][1]);
+                if (GUILayout.Button(Loc.N(FinLabels[i]), GUILayout.Height(28f)))
+                    ArmFinish(Loc.N(FinLabels[i]), FinVals[i][0], FinVals[i][1]);
                 GUILayout.EndHorizontal();
             }
             Header(Loc.T("#RDX_HdrMyFinishes", "My finishes"));

@@ -28,7 +28,7 @@ namespace ReforgedRedux
             "Very fine", "Fine", "Medium", "Coarse", "Very coarse"
         };
 
-        // [roughness, smoothness] per finish.
+        // [metal, smoothness] per finish.
         private static readonly float[][] FinVals =
         {
             new[] { 0.12f, 0.95f },
@@ -90,7 +90,7 @@ namespace ReforgedRedux
         /// Index-aligned with DirtRGB.
         /// </summary>
         private static readonly string[] DirtNames = { "Mud", "Sand" };
-        // [darkA, darkB, lightA, lightB, multiply]
+        // [dark R, G, B, light R, G, B, multiply]
         private static readonly float[][] DirtRGB =
         {
             new[] { 76/255f, 38/255f, 19/255f,   117/255f, 82/255f, 49/255f,   128/255f },
@@ -143,7 +143,7 @@ namespace ReforgedRedux
         private Vector2 tabScroll;
         private float colContentH;
         private float dirtContentH;
-        private bool coversOpen;
+        private bool filtersOpen;
         private bool regCraft;
         private string regCutBuf;
         private string regHeightBuf;
@@ -225,7 +225,7 @@ namespace ReforgedRedux
         private float ccFh;
         private bool ccUseH;
         private bool inputLocked;
-        private bool lockedEyedrop;
+        private bool lockedAll;
         private static readonly Dictionary<int, Texture2D> shineIcons = new Dictionary<int, Texture2D>();
         private static readonly Dictionary<int, Texture2D> metalIcons = new Dictionary<int, Texture2D>();
         private static readonly Color[] TemperStops =
@@ -450,8 +450,7 @@ namespace ReforgedRedux
             // numeric string.
             try
             {
-                var key = (KeyCode)Enum.Parse(typeof(KeyCode), parts[parts.Length - 1]);
-                b.key = key;
+                b.key = (KeyCode)Enum.Parse(typeof(KeyCode), parts[parts.Length - 1]);
                 b.ctrl = ctrl;
                 b.shift = shift;
                 b.alt = alt;
