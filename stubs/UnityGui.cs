@@ -116,9 +116,9 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { DrawTexture(position, image, scaleMode, true); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
-            GuiHost.Record("Texture", image != null ? image.name : "", ColorUtilityHex(color), position, image);
+            GuiHost.Record("Texture", image != null ? image.name : "", HexRgba(color), position, image);
         }
-        static string ColorUtilityHex(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2") + k.a.ToString("X2"); }
+        static string HexRgba(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2") + k.a.ToString("X2"); }
 
         // Makes the whole current window draggable: MouseDown inside it starts a drag, MouseDrag moves it.
         public static void DragWindow()
@@ -235,7 +235,7 @@ namespace UnityEngine
         // Queues a raw event (KeyDown, MouseDown/MouseDrag/MouseUp with mousePosition in screen GUI coordinates).
         public static void QueueEvent(Event e) { queue.Add(e); }
         // A click (MouseDown then MouseUp) at the centre of a control of the last Repaint pass.
-        public static void Click(int index) { var c = Find(index); Press(c); }
+        public static void Click(int index) { Press(Find(index)); }
         public static void Click(string text)
         {
             string want = Plain(text);
@@ -440,7 +440,7 @@ namespace UnityEngine
         }
 
         // ---- layout: the Layout pass builds a tree; later passes walk it and read placed rects
-        internal const int Leaf_ = 0, Horizontal = 1, Vertical = 2, Scroll = 3;
+        internal const int LeafKind = 0, Horizontal = 1, Vertical = 2, Scroll = 3;
         internal class Node
         {
             public int kind; public float fw = -1, fh = -1, minW, minH; public bool sw, sh;
@@ -475,7 +475,7 @@ namespace UnityEngine
 
         internal static Rect Leaf(Vector2 size, bool stretchW, GUILayoutOption[] options)
         {
-            Node n = Next(Make(Leaf_, size, stretchW, options));
+            Node n = Next(Make(LeafKind, size, stretchW, options));
             Last = layout ? new Rect(0, 0, 1, 1) : n.rect;
             return Last;
         }
@@ -510,7 +510,7 @@ namespace UnityEngine
         const float Gap = 4;
         static void Measure(Node n)
         {
-            if (n.kind == Leaf_) { if (n.fw >= 0) n.minW = n.fw; if (n.fh >= 0) n.minH = n.fh; return; }
+            if (n.kind == LeafKind) { if (n.fw >= 0) n.minW = n.fw; if (n.fh >= 0) n.minH = n.fh; return; }
             float sum = 0, max = 0;
             foreach (var k in n.kids)
             {
@@ -530,7 +530,7 @@ namespace UnityEngine
         static void Place(Node n, Rect r)
         {
             n.rect = r;
-            if (n.kind == Leaf_) return;
+            if (n.kind == LeafKind) return;
             bool h = n.kind == Horizontal;
             Rect inner = n.kind == Scroll ? new Rect(0, 0, r.width, Math.Max(n.contentH, r.height)) : r;
             float avail = (h ? inner.width : inner.height) - Gap * Math.Max(0, n.kids.Count - 1), fixedSum = 0; int stretch = 0;

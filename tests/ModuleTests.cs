@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ReforgedRedux.Tests
 {
-    // The paint jobs through ModuleReforged as the painter calls it (SetRegion, then the brush's command),
+    // Painting through ModuleReforged as the painter calls it (SetRegion, then the brush's command),
     // checked on the part's renderers.
     public class ModuleTests
     {

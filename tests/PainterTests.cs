@@ -10,10 +10,10 @@ using static ReforgedRedux.Tests.TestRoot;
 
 namespace ReforgedRedux.Tests
 {
-    // The painter jobs driven from the example host as a user would, then the rules they rest on.
+    // The painter driven from the example host as a user would, then the rules it rests on.
     public class PainterTests
     {
-        const string Main = "Reforged Redux v1.1.2";
+        const string MainWindow = "Reforged Redux v1.1.2";
         string root;
 
         static void Has(int i, string s) { string d = Part(i); Assert.True(d.Contains(s), "part " + i + " lacks " + s + ":\n" + d); }
@@ -33,7 +33,7 @@ namespace ReforgedRedux.Tests
             return GuiHost.Controls[at - 1];
         }
         static string Plain(string s) { return System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", ""); }
-        static bool Shown() { return GuiHost.Controls.Any(c => c.Window == Main); }
+        static bool Shown() { return GuiHost.Controls.Any(c => c.Window == MainWindow); }
         void ClickAt(Rect r, float fx, float fy) { Run("mouse " + F(r.x + fx * r.width) + " " + F(r.y + fy * r.height) + " 0"); }
         static string F(float v) { return v.ToString(CultureInfo.InvariantCulture); }
         static void Slide(GuiHost.Control c, float v) { Program.Run("slide #" + c.Index + " " + F(v)); }

@@ -81,7 +81,7 @@ namespace ReforgedRedux.Tests
             Assert.Contains("Vessel: 'Blue / region' -> 2 parts", Posted());
         }
 
-        // Rules of the region cut: keep shiny spares the bright block, the Original filter paints the base, detail through
+        // Brush rules: keep shiny spares the bright block, the Original filter paints the base, detail through
         // textures is saved and stamped on new weathering, and the preview follows the hovered part unless
         // pinned with the pin button (right mouse).
         [Fact]
