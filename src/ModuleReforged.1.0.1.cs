@@ -562,20 +562,20 @@ namespace ReforgedRedux
             keep.Clear(); drop.Clear();
             var kpoly = new List<int>(4);
             var dpoly = new List<int>(4);
-            int[] amp = new int[3];
-            float[] dd = new float[3];
+            int[] idx = new int[3];
+            float[] dist = new float[3];
             for (int t = 0; t + 2 < inTris.Count; t += 3)
             {
-                amp[0] = inTris[t]; amp[1] = inTris[t + 1]; amp[2] = inTris[t + 2];
+                idx[0] = inTris[t]; idx[1] = inTris[t + 1]; idx[2] = inTris[t + 2];
                 // The distances are taken in world space because cw and wdir come from world-space
                 // extents. Local coordinates would put the plane in the wrong place on a scaled or
                 // rotated renderer.
-                for (int c = 0; c < 3; c++) dd[c] = Vector3.Dot(rt.TransformPoint(V[amp[c]]), wdir) - cw;
+                for (int c = 0; c < 3; c++) dist[c] = Vector3.Dot(rt.TransformPoint(V[idx[c]]), wdir) - cw;
                 kpoly.Clear(); dpoly.Clear();
                 for (int c = 0; c < 3; c++)
                 {
-                    int a = amp[c], bv = amp[(c + 1) % 3];
-                    float da = dd[c], db = dd[(c + 1) % 3];
+                    int a = idx[c], b = idx[(c + 1) % 3];
+                    float da = dist[c], db = dist[(c + 1) % 3];
                     // A vertex lying exactly on the plane (distance 0) counts as kept.
                     if (da >= 0f) kpoly.Add(a); else dpoly.Add(a);
                     // A new vertex is only added on an edge whose ends fall on opposite sides.
@@ -587,10 +587,10 @@ namespace ReforgedRedux
                         // signs differ, so da - db is never zero.
                         float f = da / (da - db);
                         int ni = V.Count;
-                        V.Add(Vector3.Lerp(V[a], V[bv], f));
-                        if (N != null) N.Add(Vector3.Lerp(N[a], N[bv], f).normalized);
-                        if (T != null) T.Add(Vector4.Lerp(T[a], T[bv], f));
-                        if (U != null) U.Add(Vector2.Lerp(U[a], U[bv], f));
+                        V.Add(Vector3.Lerp(V[a], V[b], f));
+                        if (N != null) N.Add(Vector3.Lerp(N[a], N[b], f).normalized);
+                        if (T != null) T.Add(Vector4.Lerp(T[a], T[b], f));
+                        if (U != null) U.Add(Vector2.Lerp(U[a], U[b], f));
                         kpoly.Add(ni); dpoly.Add(ni);
                     }
                 }
@@ -627,28 +627,28 @@ namespace ReforgedRedux
             {
                 List<Vector3> V, N; List<Vector4> T; List<Vector2> U; List<int> tris;
                 MeshToLists(src, out V, out N, out T, out U, out tris);
-                var extra = new List<int>();
-                var msk = new List<int>();
-                ClipSoup(V, N, T, U, r.transform, wdir, cw, tris, extra, msk);
+                var keep = new List<int>();
+                var drop = new List<int>();
+                ClipSoup(V, N, T, U, r.transform, wdir, cw, tris, keep, drop);
                 // Horizontal/Height region: also keep only the part of the remainder
                 // below the split height along the part's up axis.
-                List<int> split1, mask;
+                List<int> inside, outside;
                 if (useHeight)
                 {
-                    var hk = new List<int>(); var hd = new List<int>();
+                    var keepH = new List<int>(); var dropH = new List<int>();
                     // Clipping along -upDir at -cwHeight keeps the points where dot(p, up) <=
                     // cwHeight, which is the part below the split height.
-                    ClipSoup(V, N, T, U, r.transform, -upDir, -cwHeight, extra, hk, hd);
-                    split1 = hk;
-                    mask = msk; mask.AddRange(hd);
+                    ClipSoup(V, N, T, U, r.transform, -upDir, -cwHeight, keep, keepH, dropH);
+                    inside = keepH;
+                    outside = drop; outside.AddRange(dropH);
                 }
                 else
                 {
-                    split1 = extra; mask = msk;
+                    inside = keep; outside = drop;
                 }
                 // If either side ends up empty, a split would change nothing, so the caller
                 // assigns the materials whole.
-                if (split1.Count == 0 || mask.Count == 0) return false;
+                if (inside.Count == 0 || outside.Count == 0) return false;
                 Mesh nm = new Mesh();
                 // ClipSoup appends vertices, so a split mesh can pass the 16-bit index limit even
                 // when the source mesh did not.
@@ -658,17 +658,17 @@ namespace ReforgedRedux
                 if (T != null) nm.tangents = T.ToArray();
                 if (U != null) nm.uv = U.ToArray();
                 nm.subMeshCount = 2;
-                nm.SetTriangles(split1, 0);
-                nm.SetTriangles(mask, 1);
+                nm.SetTriangles(inside, 0);
+                nm.SetTriangles(outside, 1);
                 nm.RecalculateBounds();
                 mf.sharedMesh = nm;
                 splitMeshes.Add(nm);
-                Material mMask = new Material(pris[0]);
-                created.Add(mMask);
+                Material stock = new Material(pris[0]);
+                created.Add(stock);
                 // Submesh 0 is the kept side and submesh 1 the dropped side. With target 1 the
                 // painted material goes on the dropped side. Otherwise it goes on the kept side,
                 // and the other side gets a plain copy of the pristine material.
-                r.materials = (target != 1) ? new Material[] { work[0], mMask } : new Material[] { mMask, work[0] };
+                r.materials = (target != 1) ? new Material[] { work[0], stock } : new Material[] { stock, work[0] };
                 return true;
             }
             catch (Exception ex) { Debug.LogWarning("[ReforgedRedux] region split failed: " + ex.Message); return false; }
@@ -710,46 +710,46 @@ namespace ReforgedRedux
         {
             List<Zone> extras = ParseZones(rdxZones);
             // a region with a fade width goes through the multi-zone path, which is the one that can fade it in
-            bool regionUsed = false;
+            bool faded = false;
             // RegionAxisDir's fourth output is the region's fade width. Any width above 0.001
             // sends even a single zone through RebuildMulti.
             if (extras.Count == 0)
             {
-                Vector3 _a; float _lo, _hi, _f;
-                if (WeatherCache.RegionAxisDir(rdxRegion, out _a, out _lo, out _hi, out _f))
-                    regionUsed = _hi > 0.001f;
+                Vector3 _a; float _lo, fade, _f;
+                if (WeatherCache.RegionAxisDir(rdxRegion, out _a, out _lo, out fade, out _f))
+                    faded = fade > 0.001f;
             }
             // Stored zones or a faded region always take the multi-zone path, and the code below
             // only handles one zone.
-            if (extras.Count > 0 || regionUsed) { RebuildMulti(extras); return; }
+            if (extras.Count > 0 || faded) { RebuildMulti(extras); return; }
             List<Renderer> rs = OwnRenderers();
             Shader tu = rdxFinish ? ActiveTuShader() : null;
             Color colTint = new Color(rdxR, rdxG, rdxB);
 
             string region = rdxRegion;
-            bool split = region != null && region.StartsWith("pick|");
-            string pickKey = split ? region.Substring(5) : null;
+            bool pick = region != null && region.StartsWith("pick|");
+            string pickKey = pick ? region.Substring(5) : null;
 
             // any named region other than a picked material splits the hull along a plane
-            bool regional = !string.IsNullOrEmpty(region) && region != "whole" && !split;
-            string stackCombo = StripPlaces(rdxStack);
+            bool regional = !string.IsNullOrEmpty(region) && region != "whole" && !pick;
+            string stack = StripPlaces(rdxStack);
 
             RestoreMeshesToOriginal();
             Vector3 wdir = Vector3.up; float cw = 0f;
             Vector3 upDir = part.transform.up; float cwHeight = 0f; bool useHeight = false;
             if (regional)
             {
-                Vector3 rel; float lo, hi, f;
-                if (WeatherCache.RegionAxisDir(region, out rel, out lo, out hi, out f))
+                Vector3 rel; float cut, fade, hcut;
+                if (WeatherCache.RegionAxisDir(region, out rel, out cut, out fade, out hcut))
                 {
                     wdir = part.transform.TransformDirection(rel).normalized;
-                    float lo2, hi2; RegionExtent(rs, wdir, out lo2, out hi2);
+                    float lo, hi; RegionExtent(rs, wdir, out lo, out hi);
                     // The region's fraction is turned into a world position along wdir. For
-                    // example, an extent of -1..3 with lo = 0.25 gives cw = -1 + 0.25 * 4 = 0.
-                    cw = lo2 + lo * (hi2 - lo2);
+                    // example, an extent of -1..3 with cut = 0.25 gives cw = -1 + 0.25 * 4 = 0.
+                    cw = lo + cut * (hi - lo);
                     // A height fraction below 1 adds a second cut along the part's up axis. With
-                    // an up extent of 0..2 and f = 0.5, cwHeight = 1.
-                    if (f < 0.999f) { float lo3, hi3; RegionExtent(rs, upDir, out lo3, out hi3); cwHeight = lo3 + f * (hi3 - lo3); useHeight = true; }
+                    // an up extent of 0..2 and hcut = 0.5, cwHeight = 1.
+                    if (hcut < 0.999f) { float hlo, hhi; RegionExtent(rs, upDir, out hlo, out hhi); cwHeight = hlo + hcut * (hhi - hlo); useHeight = true; }
                 }
                 else regional = false;
             }
@@ -771,14 +771,14 @@ namespace ReforgedRedux
                     // Fairing materials are painted even when they pass the glass test.
                     bool glass = IsGlass(m) && !isFairing;
                     bool apply = true;
-                    if (split)
+                    if (pick)
                     {
                         // A picked material is keyed by the renderer's path under the part plus
                         // its material index, as "path#index".
-                        bool isHead = (RelPath(r.transform, part.transform) + "#" + i) == pickKey;
+                        bool hit = (RelPath(r.transform, part.transform) + "#" + i) == pickKey;
                         // shineSpot 0 paints only the picked material, 1 paints all the others and
                         // 2 paints every material.
-                        apply = rdxShineSpot == 2 || ((rdxShineSpot == 1) ? !isHead : isHead);
+                        apply = rdxShineSpot == 2 || ((rdxShineSpot == 1) ? !hit : hit);
                     }
                     if (!glass && apply)
                     {
@@ -794,7 +794,7 @@ namespace ReforgedRedux
                                 if (WeatherOn)
                                 {
                                     Texture newBump;
-                                    Texture b = WeatherCache.Baked(tex, bump, stackCombo, part, rdxScale, out newBump);
+                                    Texture b = WeatherCache.Baked(tex, bump, stack, part, rdxScale, out newBump);
                                     if (b != null) recol = b;
                                     if (newBump != null && m.HasProperty(IdBumpMap))
                                     {
@@ -815,7 +815,7 @@ namespace ReforgedRedux
                                 if (tex != null)
                                 {
                                     Texture bump = m.HasProperty(IdBumpMap) ? m.GetTexture(IdBumpMap) : null;
-                                    Texture newBump; Texture b = WeatherCache.Baked(tex, bump, stackCombo, part, rdxScale, out newBump);
+                                    Texture newBump; Texture b = WeatherCache.Baked(tex, bump, stack, part, rdxScale, out newBump);
                                     if (b != null) m.SetTexture(IdMainTex, b);
                                     if (newBump != null && m.HasProperty(IdBumpMap)) m.SetTexture(IdBumpMap, newBump);
                                 }
@@ -825,8 +825,7 @@ namespace ReforgedRedux
                     mats[i] = m;
                 }
                 // When no plane split applies, the painted materials go on the renderer unchanged.
-                bool splitDone = AssignRegionSplit(r, mats, pris, regional, wdir, cw, upDir, cwHeight, useHeight, rdxShineSpot);
-                if (!splitDone) r.materials = mats;
+                if (!AssignRegionSplit(r, mats, pris, regional, wdir, cw, upDir, cwHeight, useHeight, rdxShineSpot)) r.materials = mats;
             }
             for (int i = 0; i < oldCreated.Count; i++) if (oldCreated[i] != null) Destroy(oldCreated[i]);
             if (isFairing) lastRenderCount = ModelRenderCount();
@@ -935,31 +934,31 @@ namespace ReforgedRedux
 
             // Reading materials gives the renderer its own instances. sharedMaterials, read after
             // it, is what gets put back when the paint is removed.
-            Material[] live = r.materials;
+            Material[] inst = r.materials;
             Material[] prefab = PrefabMats(r);
             Material[] shared = r.sharedMaterials;
-            bool dirty = false;
-            for (int i = 0; i < live.Length; i++)
+            bool baked = false;
+            for (int i = 0; i < inst.Length; i++)
             {
-                var lm = live[i];
+                var lm = inst[i];
                 if (lm == null || !lm.HasProperty(IdMainTex) || !WeatherCache.IsBaked(lm.GetTexture(IdMainTex))) continue;
-                dirty = true; break;
+                baked = true; break;
             }
             // The prefab's materials are used only when the live ones already carry a baked
             // texture and both arrays have the same length. Otherwise the live materials are
             // copied.
-            bool usePrefab = dirty && prefab != null && prefab.Length == live.Length;
+            bool usePrefab = baked && prefab != null && prefab.Length == inst.Length;
 
-            Material[] copy = new Material[live.Length];
-            Material[] sharedRef = new Material[live.Length];
-            for (int i = 0; i < live.Length; i++)
+            Material[] pris = new Material[inst.Length];
+            Material[] sharedRef = new Material[inst.Length];
+            for (int i = 0; i < inst.Length; i++)
             {
-                Material src = usePrefab ? prefab[i] : live[i];
-                copy[i] = src != null ? new Material(src) : null;
-                int liveQ = live[i] != null ? live[i].renderQueue : -1;
+                Material src = usePrefab ? prefab[i] : inst[i];
+                pris[i] = src != null ? new Material(src) : null;
+                int liveQ = inst[i] != null ? inst[i].renderQueue : -1;
                 // The live render queue is kept, so a copy made from the prefab sorts like the
                 // material it replaces.
-                if (copy[i] != null && liveQ != -1) copy[i].renderQueue = liveQ;
+                if (pris[i] != null && liveQ != -1) pris[i].renderQueue = liveQ;
                 Material orig = usePrefab ? prefab[i] : (i < shared.Length ? shared[i] : null);
                 if (usePrefab && orig != null && liveQ != -1 && orig.renderQueue != liveQ)
                 {
@@ -971,8 +970,8 @@ namespace ReforgedRedux
                 sharedRef[i] = orig;
             }
             origShared[r] = sharedRef;
-            pristine[r] = copy;
-            return copy;
+            pristine[r] = pris;
+            return pris;
         }
 
         // a primary finish / colour zone stacks under a brush / geometric zone: same hull, layered
@@ -988,9 +987,9 @@ namespace ReforgedRedux
             if (z.colored) { m.colored = true; m.r = z.r; m.g = z.g; m.b = z.b; }
             else if (baseZ.colored) { m.colored = true; m.r = baseZ.r; m.g = baseZ.g; m.b = baseZ.b; }
             string bs = baseZ.stack ?? "";
-            string zsk = z.stack ?? "";
+            string zs = z.stack ?? "";
             // Stacks are joined base first, so the zone's own layers bake on top.
-            m.stack = bs == "" ? zsk : (zsk == "" ? bs : bs + ";" + zsk);
+            m.stack = bs == "" ? zs : (zs == "" ? bs : bs + ";" + zs);
             m.shineSpot = z.shineSpot;
             // A scale of exactly 1 counts as unset, and the base's scale is used.
             m.scale = (z.scale != 1f) ? z.scale : baseZ.scale;
@@ -1045,14 +1044,14 @@ namespace ReforgedRedux
             {
                 string[] f = layers[i].Split(':');
                 if (f.Length < 3) continue;
-                int pct;
-                if (!int.TryParse(f[2], out pct)) continue;
+                int level;
+                if (!int.TryParse(f[2], out level)) continue;
                 // Levels of 5 or less are replaced by a fixed base before scaling. For example,
                 // with s = 0.5 a level of 40 becomes 20, a level of 3 becomes 125 and a level of 1
                 // becomes 30. The result is always clamped to 1..250.
-                float baseV = (pct <= 5) ? ((pct >= 2) ? 2.5f : 0.6f) : (pct / 100f);
-                int np = Mathf.Clamp(Mathf.RoundToInt(s * baseV * 100f), 1, 250);
-                f[2] = np.ToString();
+                float baseV = (level <= 5) ? ((level >= 2) ? 2.5f : 0.6f) : (level / 100f);
+                int scaled = Mathf.Clamp(Mathf.RoundToInt(s * baseV * 100f), 1, 250);
+                f[2] = scaled.ToString();
                 layers[i] = string.Join(":", f);
             }
             return string.Join(";", layers);
@@ -1163,34 +1162,34 @@ namespace ReforgedRedux
             if (IsGlass(m) && !isFairing) return m;
             if (!m.HasProperty(IdMainTex)) return m;
 
-            Texture pmain = m.GetTexture(IdMainTex);
-            if (pmain == null) return m;
+            Texture main = m.GetTexture(IdMainTex);
+            if (main == null) return m;
 
             string layers = "";
             // A colour in a faded zone is baked as a tint layer named by its hex value at level 2,
             // so it fades through the same mask as the weather.
             if (z.colored) layers = "tint#" + HexRGB(z.Col) + ":" + z.region + ":2";
-            string wl = PlaceStack(z.stack, z.region);
-            if (!string.IsNullOrEmpty(wl)) layers = (layers == "") ? wl : layers + ";" + wl;
+            string placed = PlaceStack(z.stack, z.region);
+            if (!string.IsNullOrEmpty(placed)) layers = (layers == "") ? placed : layers + ";" + placed;
             if (layers != "")
             {
-                Texture maintBump = m.HasProperty(IdBumpMap) ? m.GetTexture(IdBumpMap) : null, maintNormal;
-                Texture b = WeatherCache.Baked(pmain, maintBump, layers, part, z.scale, out maintNormal, customMask);
-                Texture recol = (b != null) ? b : pmain;
-                if (rdxKeepShiny && WeatherCache.HasShiny(pmain))
+                Texture bump = m.HasProperty(IdBumpMap) ? m.GetTexture(IdBumpMap) : null, newBump;
+                Texture b = WeatherCache.Baked(main, bump, layers, part, z.scale, out newBump, customMask);
+                Texture recol = (b != null) ? b : main;
+                if (rdxKeepShiny && WeatherCache.HasShiny(main))
                 {
-                    Texture windows = WeatherCache.MaskWindows(recol, pmain, false, Color.white);
+                    Texture windows = WeatherCache.MaskWindows(recol, main, false, Color.white);
                     if (windows != null) recol = windows;
                 }
                 m.SetTexture(IdMainTex, recol);
-                if (maintNormal != null && m.HasProperty(IdBumpMap))
+                if (newBump != null && m.HasProperty(IdBumpMap))
                 {
-                    if (rdxKeepShiny && WeatherCache.HasShiny(pmain))
+                    if (rdxKeepShiny && WeatherCache.HasShiny(main))
                     {
-                        var fixedBump = WeatherCache.MaskWindowsBump(maintNormal, maintBump, pmain);
-                        m.SetTexture(IdBumpMap, fixedBump != null ? fixedBump : maintNormal);
+                        var fixedBump = WeatherCache.MaskWindowsBump(newBump, bump, main);
+                        m.SetTexture(IdBumpMap, fixedBump != null ? fixedBump : newBump);
                     }
-                    else m.SetTexture(IdBumpMap, maintNormal);
+                    else m.SetTexture(IdBumpMap, newBump);
                 }
             }
 
@@ -1202,8 +1201,8 @@ namespace ReforgedRedux
                     // Metal and smoothness are set to full here because the gloss map from the
                     // fade mask carries the zone's actual values per texel.
                     ApplyFinish(m, tu, 1f, 1f);
-                    Texture2D fadeTex = WeatherCache.MetallicMask(part, z.region, z.metal, z.smooth, customMask);
-                    if (fadeTex != null && m.HasProperty(IdMetalGloss)) m.SetTexture(IdMetalGloss, fadeTex);
+                    Texture2D metalMask = WeatherCache.MetallicMask(part, z.region, z.metal, z.smooth, customMask);
+                    if (metalMask != null && m.HasProperty(IdMetalGloss)) m.SetTexture(IdMetalGloss, metalMask);
                 }
             }
             return m;
@@ -1213,22 +1212,22 @@ namespace ReforgedRedux
         private bool ZoneGeom(string region, List<Renderer> rs, out Vector3 wdir, out float cw, Vector3 upDir, out float cwHeight, out bool useHeight, out float fadeAxisW, out float fadeHeightW)
         {
             wdir = Vector3.up; cw = 0f; cwHeight = 0f; useHeight = false; fadeAxisW = 0f; fadeHeightW = 0f;
-            Vector3 rel; float lo, fw, f;
-            if (!WeatherCache.RegionAxisDir(region, out rel, out lo, out fw, out f)) return false;
+            Vector3 rel; float cut, fade, hcut;
+            if (!WeatherCache.RegionAxisDir(region, out rel, out cut, out fade, out hcut)) return false;
             wdir = part.transform.TransformDirection(rel).normalized;
             // the region's fractions are of the part's extent; every scan here runs in WORLD metres,
             // so the fade width is turned into metres as well
-            float extA, extB; RegionExtent(rs, wdir, out extA, out extB);
-            cw = extA + lo * (extB - extA);
+            float lo, hi; RegionExtent(rs, wdir, out lo, out hi);
+            cw = lo + cut * (hi - lo);
             // The fade fraction is turned into metres over the span from the cut to the far end.
-            // For example, fw = 0.5, extB = 3 and cw = 1 give a 1 metre fade. The floor of 0.0001
+            // For example, fade = 0.5, hi = 3 and cw = 1 give a 1 metre fade. The floor of 0.0001
             // keeps the later division from being by zero.
-            fadeAxisW = fw * Mathf.Max(0.0001f, extB - cw);
-            if (f < 0.999f) {
-                float lo3, hi3; RegionExtent(rs, upDir, out lo3, out hi3);
-                cwHeight = lo3 + f * (hi3 - lo3); useHeight = true;
+            fadeAxisW = fade * Mathf.Max(0.0001f, hi - cw);
+            if (hcut < 0.999f) {
+                float hlo, hhi; RegionExtent(rs, upDir, out hlo, out hhi);
+                cwHeight = hlo + hcut * (hhi - hlo); useHeight = true;
                 // The height fade is measured from the bottom of the part up to the split height.
-                fadeHeightW = fw * Mathf.Max(0.0001f, cwHeight - lo3);
+                fadeHeightW = fade * Mathf.Max(0.0001f, cwHeight - hlo);
             }
             return true;
         }
@@ -1246,9 +1245,9 @@ namespace ReforgedRedux
 
             // 'whole' / "" zones always act as a PRIMARY (every material of every renderer), so they
             // can stack under a brush / vertical / horizontal zone on the same hull
-            Zone primary = zs.Find(z => z.region == "whole" || string.IsNullOrEmpty(z.region));
+            Zone whole = zs.Find(z => z.region == "whole" || string.IsNullOrEmpty(z.region));
             // 'base' paints whatever of the hull no geometric zone takes
-            Zone basePri = zs.Find(z => z.region == "base");
+            Zone baseZ = zs.Find(z => z.region == "base");
 
             List<Material> old = new List<Material>(created);
             created.Clear();
@@ -1273,7 +1272,7 @@ namespace ReforgedRedux
                 bool hasPick = false;
                 // A pick on any material of this renderer takes it out of the geometric split and
                 // into the per-material path.
-                for (int i = 0; i < pris.Length && !hasPick; i++) { int pi = i; string pk = "pick|" + RelPath(r.transform, part.transform) + "#" + pi; if (picks.Exists(z => z.region == pk)) hasPick = true; }
+                for (int i = 0; i < pris.Length && !hasPick; i++) { string pk = "pick|" + RelPath(r.transform, part.transform) + "#" + i; if (picks.Exists(z => z.region == pk)) hasPick = true; }
 
                 if (geoms.Count > 0 && geom && !hasPick)
                 {
@@ -1282,36 +1281,36 @@ namespace ReforgedRedux
                         List<Vector3> V, N; List<Vector4> T; List<Vector2> U; List<int> tris;
                         MeshToLists(src, out V, out N, out T, out U, out tris);
 
-                        // primary first (the bottom layer), then each geometric zone faded on top, in list order
-                        Vector3 wdir = part.transform.up;
+                        // whole first (the bottom layer), then each geometric zone faded on top, in list order
+                        Vector3 upDir = part.transform.up;
                         // The layered fade path is only taken when every geometric zone has a fade
                         // width, no pick zone exists and the mesh has a UV per vertex. The fade
                         // masks are rasterised through those UVs.
-                        bool viableBase = geoms.Count > 0 && picks.Count == 0 && U != null && U.Count == V.Count;
-                        for (int i = 0; i < geoms.Count && viableBase; i++)
+                        bool fadeOnly = geoms.Count > 0 && picks.Count == 0 && U != null && U.Count == V.Count;
+                        for (int i = 0; i < geoms.Count && fadeOnly; i++)
                         {
                             float _cw, _ch; Vector3 _wd; bool _uh; float _afw, _hfw;
-                            if (!ZoneGeom(geoms[i].region, rs, out _wd, out _cw, wdir, out _ch, out _uh, out _afw, out _hfw) || _afw <= 0.0001f) viableBase = false;
+                            if (!ZoneGeom(geoms[i].region, rs, out _wd, out _cw, upDir, out _ch, out _uh, out _afw, out _hfw) || _afw <= 0.0001f) fadeOnly = false;
                         }
-                        if (viableBase)
+                        if (fadeOnly)
                         {
-                            Material mBase = (primary != null && primary.HasContent) ? BuildZoneMaterial(pris[0], primary) : pris[0];
+                            Material mBase = (whole != null && whole.HasContent) ? BuildZoneMaterial(pris[0], whole) : pris[0];
                             // Fade masks are cached per source mesh instance and per region.
                             // Renderers sharing a mesh reuse one mask, and changing the mesh gives
                             // a new key.
                             string fk = "fm|" + src.GetInstanceID() + "|";
                             for (int i = 0; i < geoms.Count; i++)
                             {
-                                float[] basePerVertex;
-                                if (!WeatherCache.TryFadeMask(fk + geoms[i].region, out basePerVertex))
+                                float[] mask;
+                                if (!WeatherCache.TryFadeMask(fk + geoms[i].region, out mask))
                                 {
-                                    Vector3 wdirStep; float cwStep, cwHeightStep; bool useHeightStep; float fadeAxisW, fadeHeightW;
-                                    if (!ZoneGeom(geoms[i].region, rs, out wdirStep, out cwStep, wdir, out cwHeightStep, out useHeightStep, out fadeAxisW, out fadeHeightW)) continue;
+                                    Vector3 wdir; float cw, cwHeight; bool useHeight; float fadeAxisW, fadeHeightW;
+                                    if (!ZoneGeom(geoms[i].region, rs, out wdir, out cw, upDir, out cwHeight, out useHeight, out fadeAxisW, out fadeHeightW)) continue;
                                     var k1 = new List<int>(); var d1 = new List<int>();
-                                    ClipSoup(V, N, T, U, r.transform, wdirStep, cwStep, tris, k1, d1);
-                                    List<int> basin = k1;
-                                    if (useHeightStep) { var k2 = new List<int>(); var d2 = new List<int>(); ClipSoup(V, N, T, U, r.transform, -wdir, -cwHeightStep, k1, k2, d2); basin = k2; }
-                                    if (basin.Count == 0) continue;
+                                    ClipSoup(V, N, T, U, r.transform, wdir, cw, tris, k1, d1);
+                                    List<int> inside = k1;
+                                    if (useHeight) { var k2 = new List<int>(); var d2 = new List<int>(); ClipSoup(V, N, T, U, r.transform, -upDir, -cwHeight, k1, k2, d2); inside = k2; }
+                                    if (inside.Count == 0) continue;
 
                                     // fade widths are in world metres, so the distance is measured in world space as well
                                     List<float> rawFade = new List<float>(V.Count);
@@ -1322,30 +1321,30 @@ namespace ReforgedRedux
                                         // fadeAxisW metres past it. It is clamped, so points
                                         // beyond the fade stay at 1 and points behind it stay at
                                         // 0.
-                                        float fv = Mathf.Clamp01((Vector3.Dot(wp, wdirStep) - cwStep) / fadeAxisW);
+                                        float fv = Mathf.Clamp01((Vector3.Dot(wp, wdir) - cw) / fadeAxisW);
                                         // With a height cut, the weight also falls to 0 as the
                                         // split height is approached from below. The two factors
                                         // multiply.
-                                        if (useHeightStep) fv *= Mathf.Clamp01((cwHeightStep - Vector3.Dot(wp, wdir)) / fadeHeightW);
+                                        if (useHeight) fv *= Mathf.Clamp01((cwHeight - Vector3.Dot(wp, upDir)) / fadeHeightW);
                                         rawFade.Add(fv);
                                     }
-                                    basePerVertex = WeatherCache.RasterMask(U, rawFade, basin);
-                                    WeatherCache.PutFadeMask(fk + geoms[i].region, basePerVertex);
+                                    mask = WeatherCache.RasterMask(U, rawFade, inside);
+                                    WeatherCache.PutFadeMask(fk + geoms[i].region, mask);
                                 }
                                 // Each geometric zone is baked on top of the material built by the
                                 // previous one. List order is the stacking order, and the whole
                                 // hull keeps one material.
-                                mBase = BuildSmoothFadeMaterial(mBase, geoms[i], MaskUsable(basePerVertex) ? basePerVertex : null);
+                                mBase = BuildSmoothFadeMaterial(mBase, geoms[i], MaskUsable(mask) ? mask : null);
                             }
                             r.materials = new Material[] { mBase };
                             continue;
                         }
-                        List<int> headExtra = tris;
-                        List<List<int>> submTris = new List<List<int>>();
-                        List<Material> submMats = new List<Material>();
+                        List<int> rest = tris;
+                        List<List<int>> subs = new List<List<int>>();
+                        List<Material> subMats = new List<Material>();
                         bool anyFaded = false;
                         // The list is reversed so the last-listed zone clips first and claims its
-                        // triangles. Earlier zones only see the triangles left over in headExtra.
+                        // triangles. Earlier zones only see the triangles left over in rest.
                         geoms.Reverse();
                         for (int i = 0; i < geoms.Count; i++)
                         {
@@ -1354,16 +1353,16 @@ namespace ReforgedRedux
                             float fadeAxisW, fadeHeightW;
                             if (!ZoneGeom(geoms[i].region, rs, out wdirI, out cwI, tip, out cwHeightI, out useHeightI, out fadeAxisW, out fadeHeightW)) continue;
                             var k1 = new List<int>(); var d1 = new List<int>();
-                            ClipSoup(V, N, T, U, r.transform, wdirI, cwI, headExtra, k1, d1);
+                            ClipSoup(V, N, T, U, r.transform, wdirI, cwI, rest, k1, d1);
                             List<int> head = k1;
                             // Triangles above the split height are returned to the remainder, so
                             // later zones or the base can still take them.
                             if (useHeightI) { var k2 = new List<int>(); var d2 = new List<int>(); ClipSoup(V, N, T, U, r.transform, -tip, -cwHeightI, k1, k2, d2); head = k2; d1.AddRange(d2); }
-                            headExtra = d1;
+                            rest = d1;
                             if (head.Count == 0) continue;
-                            Zone zm = MergeBase(primary, geoms[i]);
+                            Zone merged = MergeBase(whole, geoms[i]);
                             // A zone with a fade width gets its own submesh, baked through the
-                            // mask onto the primary material. A zone without one gets a hard-edged
+                            // mask onto the whole zone's material. A zone without one gets a hard-edged
                             // merged material.
                             if (fadeAxisW > 0.0001f && U != null && U.Count == V.Count)
                             {
@@ -1382,37 +1381,37 @@ namespace ReforgedRedux
                                     fade = WeatherCache.RasterMask(U, rawFade, head);
                                     WeatherCache.PutFadeMask(fk, fade);
                                 }
-                                Material mBase = (primary != null && primary.HasContent) ? BuildZoneMaterial(pris[0], primary) : pris[0];
-                                submTris.Add(head); submMats.Add(BuildSmoothFadeMaterial(mBase, geoms[i], MaskUsable(fade) ? fade : null)); anyFaded = true; continue;
+                                Material mBase = (whole != null && whole.HasContent) ? BuildZoneMaterial(pris[0], whole) : pris[0];
+                                subs.Add(head); subMats.Add(BuildSmoothFadeMaterial(mBase, geoms[i], MaskUsable(fade) ? fade : null)); anyFaded = true; continue;
                             }
-                            submTris.Add(head);
-                            submMats.Add(BuildZoneMaterial(pris[0], zm));
+                            subs.Add(head);
+                            subMats.Add(BuildZoneMaterial(pris[0], merged));
                         }
                         // Whatever no zone claimed goes to the 'base' zone merged over the
-                        // primary, or else the primary alone. When neither has paint and any zone
+                        // whole zone, or else the whole zone alone. When neither has paint and any zone
                         // faded, it gets a stock copy with its own main texture.
-                        if (headExtra.Count > 0)
+                        if (rest.Count > 0)
                         {
-                            Zone zp = (basePri != null && basePri.HasContent) ? MergeBase(primary, basePri) : primary;
-                            Material mBase = (zp != null && zp.HasContent) ? BuildZoneMaterial(pris[0], zp)
+                            Zone restZone = (baseZ != null && baseZ.HasContent) ? MergeBase(whole, baseZ) : whole;
+                            Material mBase = (restZone != null && restZone.HasContent) ? BuildZoneMaterial(pris[0], restZone)
                                              : (anyFaded ? BlitStock(pris[0]) : StockCopy(pris[0]));
-                            submTris.Add(headExtra); submMats.Add(mBase);
+                            subs.Add(rest); subMats.Add(mBase);
                         }
                         // If every zone came out empty and nothing was left over, the renderer
                         // keeps one plain copy of its pristine material.
-                        if (submTris.Count == 0) { r.materials = new Material[] { StockCopy(pris[0]) }; continue; }
+                        if (subs.Count == 0) { r.materials = new Material[] { StockCopy(pris[0]) }; continue; }
                         Mesh nm = new Mesh();
                         if (V.Count > 65000) nm.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                         nm.vertices = V.ToArray();
                         if (N != null) nm.normals = N.ToArray();
                         if (T != null) nm.tangents = T.ToArray();
                         if (U != null) nm.uv = U.ToArray();
-                        nm.subMeshCount = submTris.Count;
-                        for (int m = 0; m < submTris.Count; m++) nm.SetTriangles(submTris[m], m);
+                        nm.subMeshCount = subs.Count;
+                        for (int m = 0; m < subs.Count; m++) nm.SetTriangles(subs[m], m);
                         nm.RecalculateBounds();
                         mfR.sharedMesh = nm;
                         splitMeshes.Add(nm);
-                        r.materials = submMats.ToArray();
+                        r.materials = subMats.ToArray();
                     }
                     catch (Exception ex) { Debug.LogWarning("[ReforgedRedux] multi-zone split failed: " + ex.Message); }
                 }
@@ -1422,26 +1421,25 @@ namespace ReforgedRedux
                     for (int i = 0; i < pris.Length; i++)
                     {
                         if (pris[i] == null) { arr[i] = null; continue; }
-                        int pi = i;
-                        string key = "pick|" + RelPath(r.transform, part.transform) + "#" + pi;
+                        string key = "pick|" + RelPath(r.transform, part.transform) + "#" + i;
                         var pz = picks.Find(z => z.region == key);
-                        if (pz != null) arr[i] = BuildZoneMaterial(pris[i], MergeBase(primary, pz));
+                        if (pz != null) arr[i] = BuildZoneMaterial(pris[i], MergeBase(whole, pz));
                         else
                         {
-                            Zone zb = (basePri != null && basePri.HasContent) ? MergeBase(primary, basePri) : primary;
-                            arr[i] = (zb != null && zb.HasContent) ? BuildZoneMaterial(pris[i], zb) : StockCopy(pris[i]);
+                            Zone restZone = (baseZ != null && baseZ.HasContent) ? MergeBase(whole, baseZ) : whole;
+                            arr[i] = (restZone != null && restZone.HasContent) ? BuildZoneMaterial(pris[i], restZone) : StockCopy(pris[i]);
                         }
                     }
                     r.materials = arr;
                 }
                 else
                 {
-                    Zone zp = (basePri != null && basePri.HasContent) ? MergeBase(primary, basePri) : primary;
+                    Zone restZone = (baseZ != null && baseZ.HasContent) ? MergeBase(whole, baseZ) : whole;
                     Material[] arr = new Material[pris.Length];
                     for (int i = 0; i < pris.Length; i++)
                     {
                         if (pris[i] == null) { arr[i] = null; continue; }
-                        arr[i] = (zp != null && zp.HasContent) ? BuildZoneMaterial(pris[i], zp) : StockCopy(pris[i]);
+                        arr[i] = (restZone != null && restZone.HasContent) ? BuildZoneMaterial(pris[i], restZone) : StockCopy(pris[i]);
                     }
                     r.materials = arr;
                 }
@@ -1608,8 +1606,8 @@ namespace ReforgedRedux
         private void ForPainted(Action<Zone> act)
         {
             List<Zone> zs = ParseZones(rdxZones);
-            Zone act0 = ActiveZone();
-            if (act0.HasContent) { zs.RemoveAll(z => z.region == act0.region); zs.Add(act0); }
+            Zone cur = ActiveZone();
+            if (cur.HasContent) { zs.RemoveAll(z => z.region == cur.region); zs.Add(cur); }
 
             // With no painted zone, nothing changes and no repaint is made.
             if (zs.Count == 0) return;
@@ -1664,17 +1662,17 @@ namespace ReforgedRedux
         {
             if (part == null || part.partInfo == null || part.partInfo.partPrefab == null) return;
             var prefab = part.partInfo.partPrefab;
-            bool ablate = false;
+            bool tiled = false;
             if (WeatherOn)
             {
                 string[] layers = rdxStack.Split(';');
                 for (int i = 0; i < layers.Length; i++)
-                    if (layers[i].StartsWith("tiles:") || layers[i].StartsWith("tilesw:")) { ablate = true; break; }
+                    if (layers[i].StartsWith("tiles:") || layers[i].StartsWith("tilesw:")) { tiled = true; break; }
             }
             // The temperatures are always recomputed from the prefab, never from the current
             // value, so calling this repeatedly cannot compound the 2.5x.
-            part.maxTemp = ablate ? prefab.maxTemp * 2.5 : prefab.maxTemp;
-            part.skinMaxTemp = ablate ? prefab.skinMaxTemp * 2.5 : prefab.skinMaxTemp;
+            part.maxTemp = tiled ? prefab.maxTemp * 2.5 : prefab.maxTemp;
+            part.skinMaxTemp = tiled ? prefab.skinMaxTemp * 2.5 : prefab.skinMaxTemp;
         }
     }
 }

@@ -357,10 +357,10 @@ namespace ReforgedRedux
                 return;
             }
             Vector3 axLocal;
-            float cf, fd, hh;
+            float cutFrac, fadeFrac, heightFrac;
             // Tokens that are not a parsable axis region leave the overlay empty. ClearOverlay has
             // already run, so nothing stale stays on screen.
-            if (!WeatherCache.RegionAxisDir(token, out axLocal, out cf, out fd, out hh)) return;
+            if (!WeatherCache.RegionAxisDir(token, out axLocal, out cutFrac, out fadeFrac, out heightFrac)) return;
             Vector3 n = part.transform.TransformDirection(axLocal).normalized;   // world
             Vector3 upN = part.transform.up;
             Transform model = part.transform.Find("model");
@@ -375,10 +375,10 @@ namespace ReforgedRedux
                 // Renderers owned by an attached child part are skipped, so the preview matches
                 // only this part.
                 if (own != null && own != part) continue;     // never bleed onto children
-                MeshFilter Mf = rs[i].GetComponent<MeshFilter>();
+                MeshFilter mf = rs[i].GetComponent<MeshFilter>();
                 // Vertex positions can only be read from readable meshes. Others are skipped.
-                if (Mf == null || Mf.sharedMesh == null || !Mf.sharedMesh.isReadable) continue;
-                Vector3[] vs = Mf.sharedMesh.vertices;
+                if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
+                Vector3[] vs = mf.sharedMesh.vertices;
                 Transform tr = rs[i].transform;
                 for (int v = 0; v < vs.Length; v++)
                 {
@@ -394,46 +394,46 @@ namespace ReforgedRedux
             // A part flat along the axis has no span to cut, so it gets no preview. This also
             // avoids dividing by a zero fade span.
             if (gmax - gmin < 1e-5f) return;
-            // The cut plane sits at a fraction cf of the part's extent along the axis. For example
-            // gmin 0, gmax 4 and cf 0.4 put it at 1.6.
-            float cut = gmin + cf * (gmax - gmin);
+            // The cut plane sits at a fraction cutFrac of the part's extent along the axis. For example
+            // gmin 0, gmax 4 and cutFrac 0.4 put it at 1.6.
+            float cut = gmin + cutFrac * (gmax - gmin);
             // The height trim only applies below 0.999 and on parts with a measurable up extent.
             // Otherwise the whole first-cut band is used.
-            bool tall = hh < 0.999f && upMax - upMin > 1e-5f;
-            // For example upMin 0, upMax 2 and hh 0.5 put the top of the band at y = 1.
-            float tallY = upMin + hh * (upMax - upMin);
+            bool tall = heightFrac < 0.999f && upMax - upMin > 1e-5f;
+            // For example upMin 0, upMax 2 and heightFrac 0.5 put the top of the band at y = 1.
+            float tallY = upMin + heightFrac * (upMax - upMin);
             // The base alpha runs from 0.059 at strength 0.1 up to 0.14 at strength 1.
             float cw = 0.05f + 0.09f * Mathf.Clamp01(regStrength);  // base alpha, rises with strength
             // The fade width is the fade fraction of whatever lies past the cut, floored at 5% of
-            // the span so a cut near the far end still shades. For example fd 0.5, cf 0.4 and span
+            // the span so a cut near the far end still shades. For example fadeFrac 0.5, cutFrac 0.4 and span
             // 4 give 0.5 * 0.6 * 4 = 1.2.
-            float fw = fd * Mathf.Max(0.05f, 1f - cf) * (gmax - gmin);
+            float fw = fadeFrac * Mathf.Max(0.05f, 1f - cutFrac) * (gmax - gmin);
             for (int i = 0; i < rs.Length; i++)
             {
                 if (rs[i] == null || ModuleReforged.SkipRenderer(rs[i]) || !rs[i].enabled) continue;
                 if (!rs[i].gameObject.activeInHierarchy) continue;
                 Part own = rs[i].GetComponentInParent<Part>();
                 if (own != null && own != part) continue;     // never bleed onto children
-                MeshFilter Mf = rs[i].GetComponent<MeshFilter>();
-                if (Mf == null || Mf.sharedMesh == null || !Mf.sharedMesh.isReadable) continue;
+                MeshFilter mf = rs[i].GetComponent<MeshFilter>();
+                if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
                 List<Vector3> V;
                 List<Vector4> T;
                 List<Vector3> N;
                 List<Vector2> U;
                 List<int> tri;
-                ModuleReforged.MeshToLists(Mf.sharedMesh, out V, out N, out T, out U, out tri);
+                ModuleReforged.MeshToLists(mf.sharedMesh, out V, out N, out T, out U, out tri);
                 List<int> keep = new List<int>();
-                List<int> cutG = new List<int>();
-                ModuleReforged.ClipSoup(V, N, T, U, rs[i].transform, n, cut, tri, keep, cutG);
+                List<int> dropTris = new List<int>();
+                ModuleReforged.ClipSoup(V, N, T, U, rs[i].transform, n, cut, tri, keep, dropTris);
                 List<int> band = keep;
                 if (tall)
                 {
                     List<int> keepUp = new List<int>();
-                    List<int> cutGUp = new List<int>();
+                    List<int> dropTris2 = new List<int>();
                     // Clipping along -upN at -tallY keeps what lies below tallY on the part's up
                     // axis. Height therefore trims the band from the top, applied to the triangles
                     // the first cut already kept.
-                    ModuleReforged.ClipSoup(V, N, T, U, rs[i].transform, -upN, -tallY, keep, keepUp, cutGUp);
+                    ModuleReforged.ClipSoup(V, N, T, U, rs[i].transform, -upN, -tallY, keep, keepUp, dropTris2);
                     band = keepUp;
                 }
                 if (band.Count == 0) continue;
@@ -451,10 +451,10 @@ namespace ReforgedRedux
                     }
                     col[v] = new Color(1f, 0.12f, 0.12f, alpha);
                 }
-                Vector3[] src = new Vector3[V.Count];
+                Vector3[] olocs = new Vector3[V.Count];
                 bool hasN = N != null && N.Count == V.Count;
-                for (int v = 0; v < src.Length; v++)
-                    src[v] = hasN ? V[v] + N[v] * 0.004f : V[v];   // lifted off the hull
+                for (int v = 0; v < olocs.Length; v++)
+                    olocs[v] = hasN ? V[v] + N[v] * 0.004f : V[v];   // lifted off the hull
                 // Once the brush has been applied, only the outline is kept so the fresh paint
                 // shows through. The fill is added only while the cut is still a preview.
                 if (!overlayApplied)                                 // cut not made yet - preview it
@@ -463,7 +463,7 @@ namespace ReforgedRedux
                     // Meshes over 65000 vertices need 32-bit indices, because the 16-bit default
                     // tops out at 65535.
                     if (V.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-                    mesh.vertices = src;
+                    mesh.vertices = olocs;
                     mesh.triangles = band.ToArray();
                     mesh.colors = col;
                     ovMeshes.Add(mesh);
@@ -488,7 +488,7 @@ namespace ReforgedRedux
                     for (int v = 0; v < ec.Length; v++) ec[v] = hot;
                     Mesh outline = new Mesh();
                     if (V.Count > 65000) outline.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-                    outline.vertices = src;
+                    outline.vertices = olocs;
                     outline.colors = ec;
                     outline.SetIndices(lines.ToArray(), MeshTopology.Lines, 0);
                     ovMeshes.Add(outline);
@@ -517,16 +517,16 @@ namespace ReforgedRedux
             int hitSub = -1;
             for (int i = 0; i < rs.Length; i++)
             {
-                Renderer R = rs[i];
-                if (R == null || ModuleReforged.SkipRenderer(R) || !R.enabled) continue;
-                if (!R.gameObject.activeInHierarchy) continue;
-                Part own = R.GetComponentInParent<Part>();
+                Renderer r = rs[i];
+                if (r == null || ModuleReforged.SkipRenderer(r) || !r.enabled) continue;
+                if (!r.gameObject.activeInHierarchy) continue;
+                Part own = r.GetComponentInParent<Part>();
                 if (own != null && own != part) continue;     // never bleed onto children
-                MeshFilter Mf = R.GetComponent<MeshFilter>();
-                if (Mf == null || Mf.sharedMesh == null || !Mf.sharedMesh.isReadable) continue;
-                Mesh msh = Mf.sharedMesh;
+                MeshFilter mf = r.GetComponent<MeshFilter>();
+                if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
+                Mesh msh = mf.sharedMesh;
                 Vector3[] vs = msh.vertices;
-                Transform tr = R.transform;
+                Transform tr = r.transform;
                 for (int sub = 0; sub < msh.subMeshCount; sub++)
                 {
                     int[] tri = msh.GetTriangles(sub);
@@ -537,7 +537,7 @@ namespace ReforgedRedux
                                 tr.TransformPoint(vs[tri[t + 2]]), out dist)) continue;
                         // Keeps the nearest triangle along the ray, so a piece behind another one
                         // is not picked.
-                        if (dist < best) { best = dist; hit = R; hitSub = sub; }
+                        if (dist < best) { best = dist; hit = r; hitSub = sub; }
                     }
                 }
             }
@@ -596,11 +596,11 @@ namespace ReforgedRedux
             int[] tri = msh.GetTriangles(sub);
             if (tri.Length == 0) return;
             Vector3[] vs = msh.vertices;
-            Vector3[] nm = msh.normals;
-            bool hasN = nm != null && nm.Length == vs.Length;
-            Vector3[] src = new Vector3[vs.Length];
+            Vector3[] nrm = msh.normals;
+            bool hasN = nrm != null && nrm.Length == vs.Length;
+            Vector3[] lifted = new Vector3[vs.Length];
             for (int v = 0; v < vs.Length; v++)
-                src[v] = hasN ? vs[v] + nm[v] * 0.006f : vs[v];
+                lifted[v] = hasN ? vs[v] + nrm[v] * 0.006f : vs[v];
             Dictionary<long, int> edge = new Dictionary<long, int>();
             for (int t = 0; t + 2 < tri.Length; t += 3)
             {
@@ -617,7 +617,7 @@ namespace ReforgedRedux
             for (int v = 0; v < cols.Length; v++) cols[v] = hot;
             Mesh mesh = new Mesh();
             if (vs.Length > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            mesh.vertices = src;
+            mesh.vertices = lifted;
             mesh.colors = cols;
             mesh.SetIndices(lines.ToArray(), MeshTopology.Lines, 0);
             ovMeshes.Add(mesh);
@@ -631,16 +631,16 @@ namespace ReforgedRedux
             int[] tri = msh.GetTriangles(sub);
             if (tri.Length == 0) return;
             Vector3[] vs = msh.vertices;
-            Vector3[] nm = msh.normals;
-            bool hasN = nm != null && nm.Length == vs.Length;
-            Vector3[] src = new Vector3[vs.Length];
+            Vector3[] nrm = msh.normals;
+            bool hasN = nrm != null && nrm.Length == vs.Length;
+            Vector3[] lifted = new Vector3[vs.Length];
             for (int v = 0; v < vs.Length; v++)
-                src[v] = hasN ? vs[v] + nm[v] * 0.006f : vs[v];   // lifted off the hull
+                lifted[v] = hasN ? vs[v] + nrm[v] * 0.006f : vs[v];   // lifted off the hull
             Color[] cols = new Color[vs.Length];
             for (int v = 0; v < cols.Length; v++) cols[v] = col;
             Mesh mesh = new Mesh();
             if (vs.Length > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            mesh.vertices = src;
+            mesh.vertices = lifted;
             mesh.triangles = tri;
             mesh.colors = cols;
             ovMeshes.Add(mesh);
@@ -660,9 +660,9 @@ namespace ReforgedRedux
                 if (!r.gameObject.activeInHierarchy) continue;
                 Part own = r.GetComponentInParent<Part>();
                 if (own != null && own != part) continue;     // never bleed onto children
-                MeshFilter Mf = r.GetComponent<MeshFilter>();
-                if (Mf == null || Mf.sharedMesh == null || !Mf.sharedMesh.isReadable) continue;
-                Mesh msh = Mf.sharedMesh;
+                MeshFilter mf = r.GetComponent<MeshFilter>();
+                if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
+                Mesh msh = mf.sharedMesh;
                 for (int sub = 0; sub < msh.subMeshCount; sub++)
                 {
                     // Pick-scan mode fills every piece in its own colour so the user can see what
@@ -670,11 +670,11 @@ namespace ReforgedRedux
                     if (pickTarget == null) { AddPieceFill(r, msh, sub, PieceColor(pieceIdx)); }
                     else
                     {
-                        bool one = ModuleReforged.RelPath(r.transform, part.transform) + "#" + sub == pickTarget;
+                        bool isPick = ModuleReforged.RelPath(r.transform, part.transform) + "#" + sub == pickTarget;
                         // Whole (2) shows every piece, Original (1) every piece except the picked
                         // one, and New shows just the picked one.
-                        bool match = (regShineSpot == 2) || (regShineSpot == 1 ? !one : one);
-                        if (!match) { }
+                        bool shown = (regShineSpot == 2) || (regShineSpot == 1 ? !isPick : isPick);
+                        if (!shown) { }
                         else if (overlayApplied) AddPieceOutline(r, msh, sub);
                         else AddPieceFill(r, msh, sub, new Color(1f, 0.15f, 0.15f, 0.34f));
                     }
@@ -688,39 +688,39 @@ namespace ReforgedRedux
         // the semi-transparent red edit region drawn in-world
         void DrawRegionOverlay()
         {
-            Part check;
-            string tok;
+            Part anchor;
+            string ovl;
             // A latched pick outranks hover and pin, so the picked piece stays outlined while the
             // cursor moves.
             if (pickId != null && pickPart != null)
             {
-                check = pickPart;                         // persistent pick region
-                tok = "pick|" + pickId;
+                anchor = pickPart;                         // persistent pick region
+                ovl = "pick|" + pickId;
             }
             else if (meshPick)
             {
-                check = (ovLocked != null) ? ovLocked : lastHovered;
-                tok = "pickscan";
+                anchor = (ovLocked != null) ? ovLocked : lastHovered;
+                ovl = "pickscan";
             }
             else
             {
-                check = (ovLocked != null) ? ovLocked : lastHovered;
-                tok = CurRegion();
+                anchor = (ovLocked != null) ? ovLocked : lastHovered;
+                ovl = CurRegion();
             }
             // Pick and pick-scan modes always preview. Otherwise the preview needs Region mode,
             // because Whole part has no cut to show.
-            bool valid = show && showOverlay && check != null &&
+            bool valid = show && showOverlay && anchor != null &&
                 (!(pickId == null && !meshPick) || !regWhole);
             if (!valid) { if (ovPart != null) ClearOverlay(); return; }
             // A new target or region starts as unpainted, so the red fill comes back until P is
             // pressed again.
-            if (check != ovPart || tok != ovToken) overlayApplied = false;
+            if (anchor != ovPart || ovl != ovToken) overlayApplied = false;
             // Rebuilds only when the part, token, strength or applied state changes. This avoids
             // re-meshing every frame.
-            if (check != ovPart || tok != ovToken || regStrength != ovStr
+            if (anchor != ovPart || ovl != ovToken || regStrength != ovStr
                 || overlayApplied != ovApplied)
             {
-                BuildOverlay(check, tok);
+                BuildOverlay(anchor, ovl);
                 ovApplied = overlayApplied;
             }
             Material mat = RegOverlayMat();
@@ -763,7 +763,7 @@ namespace ReforgedRedux
             // The snapshot is taken after symmetry counterparts are added, so one undo also
             // reverts the mirrors.
             Snapshot(parts);
-            int hit = 0;
+            int applied = 0;
             for (int i = 0; i < parts.Count; i++)
             {
                 ModuleReforged m = parts[i].Modules.GetModule<ModuleReforged>();
@@ -771,11 +771,11 @@ namespace ReforgedRedux
                 m.rdxKeepShiny = uiKeepShiny;
                 // True for a whole-part paint with no pick on a part that already carries paint.
                 // Only then can the painted-layer shortcuts below be used.
-                bool wholePickScan = regWhole && pickId == null && !meshPick && m.Active;
+                bool onWhole = regWhole && pickId == null && !meshPick && m.Active;
                 // With the New filter, finish, colour, weather and original colour go through the
                 // Painted* calls and skip the region/stack path. The other brush kinds fall
                 // through.
-                if (wholePickScan && regShineSpot == 0)
+                if (onWhole && regShineSpot == 0)
                 {
                     bool did = true;
                     switch (brushKind)
@@ -787,10 +787,10 @@ namespace ReforgedRedux
                             m.PaintedClearColour(); break;
                         default: did = false; break;
                     }
-                    if (did) { hit++; continue; }
+                    if (did) { applied++; continue; }
                 }
                 if (brushKind != 4 && brushKind != 6)
-                    m.SetRegion(wholePickScan ? (regShineSpot == 1 ? "base" : "whole") : CurRegion());
+                    m.SetRegion(onWhole ? (regShineSpot == 1 ? "base" : "whole") : CurRegion());
                 // The shine filter only carries through for a pick that was not armed as
                 // forced-new. Everything else paints as New (0).
                 m.rdxShineSpot = (pickId != null && !brForceNew) ? regShineSpot : 0;
@@ -800,14 +800,14 @@ namespace ReforgedRedux
                         if (brMetal < 0f) m.ClearFinish();
                         else if (brAlsoColor) m.SetBoth(brMetal, brSmooth, brColor);
                         else m.SetFinish(brMetal, brSmooth);
-                        hit++; break;
-                    case 2: m.SetColour(brColor); hit++; break;
+                        applied++; break;
+                    case 2: m.SetColour(brColor); applied++; break;
                     case 3:
                         // Tint layers keep the part's current pattern scale. Only texture layers
                         // take the brush scale.
                         if (!brTex.StartsWith("tint#", StringComparison.Ordinal)) m.rdxScale = brScale;
-                        m.AddWeather(brLevel, brTex, brPlace); hit++; break;
-                    case 4: m.ClearWeatherAll(); hit++; break;
+                        m.AddWeather(brLevel, brTex, brPlace); applied++; break;
+                    case 4: m.ClearWeatherAll(); applied++; break;
                     case 5:
                         if (brCombo != null && !string.IsNullOrEmpty(brCombo.recipe))
                         {
@@ -830,15 +830,15 @@ namespace ReforgedRedux
                                 else if (brCombo.hasColor) m.SetColour(new Color(brCombo.r, brCombo.g, brCombo.b));
                             }
                         }
-                        hit++; break;
-                    case 6: m.ClearAll(); hit++; break;
+                        applied++; break;
+                    case 6: m.ClearAll(); applied++; break;
                     case 7:
                         m.ClearColourAndTints();
-                        hit++;
+                        applied++;
                         break;
                 }
             }
-            ScreenMessages.PostScreenMessage((spot ? "Spot: '" : "Vessel: '") + brushLabel + "' -> " + hit + " parts", 3f,
+            ScreenMessages.PostScreenMessage((spot ? "Spot: '" : "Vessel: '") + brushLabel + "' -> " + applied + " parts", 3f,
                 ScreenMessageStyle.UPPER_CENTER);
         }
 
@@ -1046,12 +1046,12 @@ namespace ReforgedRedux
                 if (regShineSpot == 1) return "base";         // whole-part scan on original shine
                 return "whole";
             }
-            int c3 = Mathf.Clamp(Mathf.RoundToInt(regCut * 100f), 0, 100);
-            int f3 = Mathf.Clamp(Mathf.RoundToInt(regFade * 100f), 0, 100);
-            int h3 = Mathf.Clamp(Mathf.RoundToInt(regHeight * 100f), 0, 100);
+            int cut = Mathf.Clamp(Mathf.RoundToInt(regCut * 100f), 0, 100);
+            int fade = Mathf.Clamp(Mathf.RoundToInt(regFade * 100f), 0, 100);
+            int height = Mathf.Clamp(Mathf.RoundToInt(regHeight * 100f), 0, 100);
             // The region token encodes axis, cutoff, fade and height in whole percents. For
             // example axis 1, cut 0.4, fade 0 and height 1 give "g1_40_00_100".
-            return "g" + regAxis + "_" + c3.ToString("00") + "_" + f3.ToString("00") + "_" + h3.ToString("00");
+            return "g" + regAxis + "_" + cut.ToString("00") + "_" + fade.ToString("00") + "_" + height.ToString("00");
         }
 
         // returns true if anything (region/axis/cutoff) changed
@@ -1078,14 +1078,14 @@ namespace ReforgedRedux
             if (tm != 2 && (pickId != null || meshPick)) { pickId = null; pickPart = null; meshPick = false; changed = true; }
             if (tm == 1)
             {
-                int a = GUILayout.Toolbar(regAxis, new string[] { "Top", "Btm", "Front", "Back", "Left", "Right" });
-                if (a != regAxis) { regAxis = a; changed = true; }
-                float c2 = SliderNum("Cutoff", regCut, 0f, 1f, ref regCutBuf);
-                if (c2 != regCut) { regCut = c2; changed = true; }
-                float h2 = SliderNum("Height", regHeight, 0f, 1f, ref regHeightBuf);
-                if (h2 != regHeight) { regHeight = h2; changed = true; }
-                float f2 = SliderNum("Fade", regFade, 0f, 1f, ref regFadeBuf);
-                if (f2 != regFade) { regFade = f2; changed = true; }
+                int nr = GUILayout.Toolbar(regAxis, new string[] { "Top", "Btm", "Front", "Back", "Left", "Right" });
+                if (nr != regAxis) { regAxis = nr; changed = true; }
+                float nc = SliderNum("Cutoff", regCut, 0f, 1f, ref regCutBuf);
+                if (nc != regCut) { regCut = nc; changed = true; }
+                float nh = SliderNum("Height", regHeight, 0f, 1f, ref regHeightBuf);
+                if (nh != regHeight) { regHeight = nh; changed = true; }
+                float nf = SliderNum("Fade", regFade, 0f, 1f, ref regFadeBuf);
+                if (nf != regFade) { regFade = nf; changed = true; }
             }
             else if (tm == 2)
             {
@@ -1168,9 +1168,8 @@ namespace ReforgedRedux
         int StrengthCode()
         {
             // Maps strength 0.1..1 onto 12..90. For example 0.1 gives 12, 0.55 gives 51 and 1.0
-            // gives 90. The lower clamp reads UndoCap, which is 12 here, so changing the undo
-            // depth also moves this floor.
-            return Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(12f, 90f, (regStrength - 0.1f) / 0.9f)), UndoCap, 90);
+            // gives 90.
+            return Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(12f, 90f, (regStrength - 0.1f) / 0.9f)), 12, 90);
         }
         // re-emit a placed stack with a new region + strength
         static string RemapPlace(string stack, string place, int lvl)
@@ -1414,8 +1413,7 @@ namespace ReforgedRedux
         {
             GUILayout.BeginVertical();
 
-            int t = GUILayout.Toolbar(tab, new string[] { "Finish", "Colour", "Metals", "Dirt", "Combo" });
-            if (t != tab) tab = t;
+            tab = GUILayout.Toolbar(tab, new string[] { "Finish", "Colour", "Metals", "Dirt", "Combo" });
 
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("<---", GUILayout.Height(22f))) UndoLast();
@@ -1687,10 +1685,9 @@ namespace ReforgedRedux
                 ArmFinish("Stock", -1f, 0f);
             for (int i = 0; i < FinNames.Length; i++)
             {
-                int idx = i;
                 GUILayout.BeginHorizontal();
                 ShineSwatch(FinVals[i][0], FinVals[i][1]);
-                if (GUILayout.Button(FinLabels[i], GUILayout.Height(28f))) ArmFinish(FinLabels[idx], FinVals[idx][0], FinVals[idx][1]);
+                if (GUILayout.Button(FinLabels[i], GUILayout.Height(28f))) ArmFinish(FinLabels[i], FinVals[i][0], FinVals[i][1]);
                 GUILayout.EndHorizontal();
             }
 
@@ -1903,12 +1900,12 @@ namespace ReforgedRedux
             if (GUILayout.Button(eyedrop ? "click!" : "pick", GUILayout.Width(48f)))
             { eyedrop = true; ScreenMessages.PostScreenMessage("Eyedropper: click anything on screen", 3f, ScreenMessageStyle.UPPER_CENTER); }
             GUILayout.Label("#", builderLabel, GUILayout.Width(14f));
-            string hx = RgbToHex(Color.HSVToRGB(pH, pS, pV));
-            string hxd = (hexBuf != null) ? hexBuf : hx;
-            string hn = GUILayout.TextField(hxd, GUILayout.Width(84f));
+            string liveHex = RgbToHex(Color.HSVToRGB(pH, pS, pV));
+            string curHex = (hexBuf != null) ? hexBuf : liveHex;
+            string newHex = GUILayout.TextField(curHex, GUILayout.Width(84f));
             // Only valid hex moves the picker. Partial input stays in the buffer until it parses.
-            if (hn != hxd) { hexBuf = hn; Color hc; if (TryHex(hn, out hc)) { Color.RGBToHSV(hc, out pH, out pS, out pV); svHueKey = -1; dirty = true; } }
-            else if (hexBuf != null && hxd == hx) hexBuf = null;
+            if (newHex != curHex) { hexBuf = newHex; Color hc; if (TryHex(newHex, out hc)) { Color.RGBToHSV(hc, out pH, out pS, out pV); svHueKey = -1; dirty = true; } }
+            else if (hexBuf != null && curHex == liveHex) hexBuf = null;
             GUILayout.EndHorizontal();
 
             const float PW = 330f, PH = 200f;
@@ -2297,17 +2294,17 @@ namespace ReforgedRedux
                     if (!string.IsNullOrEmpty(c.name) &&
                         (!string.IsNullOrEmpty(c.recipe) || c.hasFinish || c.hasColor)) userCombo.Add(c);
                 }
-                ConfigNode[] kids = root.GetNodes("REDUX_PRESET");
-                for (int i = 0; i < kids.Length; i++)
+                ConfigNode[] presetNodes = root.GetNodes("REDUX_PRESET");
+                for (int i = 0; i < presetNodes.Length; i++)
                 {
                     Preset pr = new Preset();
-                    pr.name = kids[i].GetValue("name");
-                    pr.isColor = (kids[i].GetValue("type") == "color");
-                    float.TryParse(kids[i].GetValue("metal"), out pr.metal);
-                    float.TryParse(kids[i].GetValue("smooth"), out pr.smooth);
-                    float.TryParse(kids[i].GetValue("r"), out pr.r);
-                    float.TryParse(kids[i].GetValue("g"), out pr.g);
-                    float.TryParse(kids[i].GetValue("b"), out pr.b);
+                    pr.name = presetNodes[i].GetValue("name");
+                    pr.isColor = (presetNodes[i].GetValue("type") == "color");
+                    float.TryParse(presetNodes[i].GetValue("metal"), out pr.metal);
+                    float.TryParse(presetNodes[i].GetValue("smooth"), out pr.smooth);
+                    float.TryParse(presetNodes[i].GetValue("r"), out pr.r);
+                    float.TryParse(presetNodes[i].GetValue("g"), out pr.g);
+                    float.TryParse(presetNodes[i].GetValue("b"), out pr.b);
                     if (string.IsNullOrEmpty(pr.name)) continue;
                     if (pr.isColor) userColor.Add(pr); else userFinish.Add(pr);
                 }
