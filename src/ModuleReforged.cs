@@ -2222,15 +2222,15 @@ namespace ReforgedRedux
             return true;
         }
 
-        internal static float PlaneWeight(Vector3 pl, Vector3 n, float d, float fl, bool useH, Vector3 u, float hd, float hf)
+        internal static float PlaneWeight(Vector3 p, Vector3 n, float d, float fl, bool useH, Vector3 u, float hd, float hf)
         {
-            float a = Vector3.Dot(pl, n) - d;
+            float a = Vector3.Dot(p, n) - d;
             // A linear ramp over fl past the plane: a = 0.25 and fl = 0.5 give 0.5. A fade length
             // of about 0 is a hard step that includes the plane itself.
             float w = fl > 1e-05f ? Mathf.Clamp01(a / fl) : (a >= 0f ? 1f : 0f);
             if (useH)
             {
-                float h = hd - Vector3.Dot(pl, u);
+                float h = hd - Vector3.Dot(p, u);
                 // The height factor rises from 0 at the cap to 1 at hf below it, and multiplies
                 // the axis weight.
                 w *= hf > 1e-05f ? Mathf.Clamp01(h / hf) : (h >= 0f ? 1f : 0f);
@@ -2261,8 +2261,8 @@ namespace ReforgedRedux
             float lo, hi;
             RegionExtent(rs, wdir, out lo, out hi);
             cw = lo + cut * (hi - lo);
-            // faW is fade times the distance from the cut to the far end: hi = 3, cw = 0 and fade
-            // = 0.5 give 1.5. The 0.0001 floor keeps a zone cut at its far end from a width of 0
+            // fadeAxisW is fade times the distance from the cut to the far end: hi = 3, cw = 0 and
+            // fade = 0.5 give 1.5. The 0.0001 floor keeps a zone cut at its far end from a width of 0
             // while a fade is set.
             fadeAxisW = fade * Mathf.Max(0.0001f, hi - cw);
             if (hcut < 0.999f)
