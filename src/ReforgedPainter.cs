@@ -407,7 +407,7 @@ namespace ReforgedRedux
             if (k == KeyCode.Mouse1) return Loc.T("#RDX_MouseRight", "Right mouse");
             if (k == KeyCode.Mouse2) return Loc.T("#RDX_MouseMiddle", "Middle mouse");
             if (k >= KeyCode.Mouse3 && k <= KeyCode.Mouse6)
-                return Loc.T("#RDX_MouseN", "Mouse <<1>>", new object[] { ((int)k - (int)KeyCode.Mouse0 + 1).ToString() });
+                return Loc.T("#RDX_MouseN", "Mouse <<1>>", new object[] { (k - KeyCode.Mouse0 + 1).ToString() });
             return k.ToString();
         }
         private static string BindName(string id)
